@@ -82,6 +82,12 @@ namespace Icons
             get { return tmp != null ? tmp.gameObject : legacy.gameObject; }
         }
 
+        internal void SetStyle(int size, TextAnchor anchor)
+        {
+            if (tmp != null) { tmp.fontSize = size; tmp.alignment = ToTmpAlignment(anchor); }
+            else { legacy.fontSize = size; legacy.alignment = anchor; }
+        }
+
         // Отключение переносов для разных версий TMP через рефлексию:
         // сначала textWrappingMode = NoWrap, если его нет или установка
         // не удалась — enableWordWrapping = false; если нет ни того,

@@ -167,7 +167,11 @@ namespace Brimevel.Iconsee
             }
 
             string verb = Loc.T("death.verb." + v);
-            string line = source + " " + verb + " " + playerName;
+            // A language's death.fmt puts cause, verb and victim in its own word order.
+            string fmt;
+            string line = Loc.TryGet("death.fmt", out fmt)
+                ? string.Format(fmt, source, verb, playerName)
+                : source + " " + verb + " " + playerName;
 
             if (Chat.instance != null)
                 Chat.instance.AddString(line);

@@ -55,3 +55,25 @@ internal sealed class FightRecord
         }
     }
 }
+
+/// <summary>
+/// One credited share of a hit: the player Id (0 when nobody is known), their name and the amount.
+/// </summary>
+internal struct CombatPart
+{
+    public long Id;
+    public string Name;
+    public float Amount;
+}
+
+/// <summary>
+/// A player's place in one fight. A struct, so RankFight writes each changed copy back.
+/// </summary>
+internal struct RankedPlayer
+{
+    public long Id;
+    public string Name;
+    public double Damage;
+    public int Rank;
+    public int Points;
+}

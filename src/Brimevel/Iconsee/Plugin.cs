@@ -60,6 +60,15 @@ namespace Brimevel.Iconsee
         internal static ConfigEntry<bool> DeathChatMessages;
         internal static ConfigEntry<bool> SignStyle;
         internal static ConfigEntry<bool> SkipIntro;
+        internal static ConfigEntry<float> PanelX;
+        internal static ConfigEntry<float> PanelY;
+        internal static ConfigEntry<bool> DebugLayout;
+        internal static ConfigEntry<bool> CombatEnabled;
+        internal static ConfigEntry<bool> CombatAltCursor;
+        internal static ConfigEntry<string> CombatExtraBosses;
+        internal static ConfigEntry<KeyboardShortcut> CombatToggleKey;
+        internal static ConfigEntry<KeyCode> CombatGamepadKey;
+        internal static ConfigEntry<float> CombatPanelScale;
 
         // Errors already written to the log (each module/error only once).
         private static readonly HashSet<string> Reported = new HashSet<string>();
@@ -68,7 +77,8 @@ namespace Brimevel.Iconsee
         private static readonly Action[] Ticks = new Action[]
         {
             Net.Tick, MapUI.Tick, TrackedPins.Tick, TempMarks.Tick, ColorSync.Tick,
-            ShipMarkers.Tick, QuickPin.Tick, HudMarkers.Tick, TeamHud.Tick, SignTweaks.Tick
+            ShipMarkers.Tick, QuickPin.Tick, HudMarkers.Tick, TeamHud.Tick, SignTweaks.Tick,
+            CombatSync.Tick, CombatCursor.Tick, CombatPanel.Tick
         };
 
         /// <summary>
@@ -78,7 +88,8 @@ namespace Brimevel.Iconsee
         private static readonly string[] TickNames = new string[]
         {
             "Net", "MapUI", "TrackedPins", "TempMarks", "ColorSync",
-            "ShipMarkers", "QuickPin", "HudMarkers", "TeamHud", "SignTweaks"
+            "ShipMarkers", "QuickPin", "HudMarkers", "TeamHud", "SignTweaks",
+            "CombatSync", "CombatCursor", "CombatPanel"
         };
 
         /// <summary>
@@ -183,6 +194,30 @@ namespace Brimevel.Iconsee
                 "Visual color and size presets when you edit a sign (they insert the usual <color>/<size> tags into the sign text).\nВизуальные пресеты цвета и размера при редактировании таблички (вставляют в текст таблички обычные теги <color>/<size>).");
             SkipIntro = Config.Bind("Extras", "SkipIntro", false,
                 "EXPERIMENTAL: try to skip the intro video shown before the main menu. Off by default — if the menu gets stuck after enabling it, turn it back off.\nПропуск вступительного ролика перед главным меню. По умолчанию выключено.");
+
+            PanelX = Config.Bind("UI", "PanelOffsetX", 0f,
+                "Fine-tune: shift the color/ship panels on the map horizontally (px, + = right).\n" +
+                "Подстройка: сдвиг панелей цвета и кораблика на карте по горизонтали (px, + = вправо).");
+            PanelY = Config.Bind("UI", "PanelOffsetY", 0f,
+                "Fine-tune: shift the color/ship panels on the map vertically (px, + = up).\n" +
+                "Подстройка: сдвиг панелей цвета и кораблика на карте по вертикали (px, + = вверх).");
+            DebugLayout = Config.Bind("UI", "DebugLayout", false,
+                "Write the structure of the vanilla map icon column to the log once (for diagnosing panel placement).\n" +
+                "Один раз записать в лог структуру ванильной колонки значков карты (для диагностики положения панелей).");
+
+            CombatEnabled = Config.Bind("Combat", "Enabled", true,
+                "Combat analyzer: your DPS, boss fight records shared with everyone with the mod, and the ranking.\nБоевой анализатор: ваш DPS, записи боёв с боссами, общие для всех с модом, и рейтинг.");
+            CombatAltCursor = Config.Bind("Combat", "AltCursor", true,
+                "Holding Alt frees the mouse cursor, so the analyzer panel can be clicked and scrolled.\nУдержание Alt освобождает курсор мыши, чтобы по панели анализатора можно было щёлкать и прокручивать её.");
+            CombatExtraBosses = Config.Bind("Combat", "ExtraBosses", "",
+                "Extra boss prefab names whose fights are recorded and ranked, comma-separated.\nДополнительные префабы боссов, бои с которыми записываются и идут в рейтинг, через запятую.");
+            CombatToggleKey = Config.Bind("Combat", "ToggleKey", new KeyboardShortcut(KeyCode.F8),
+                "Key that opens and closes the combat analyzer panel.\nКлавиша, открывающая и закрывающая панель боевого анализатора.");
+            CombatGamepadKey = Config.Bind("Combat", "GamepadKey", KeyCode.None,
+                "Gamepad button that opens and closes the panel (None = off).\nКнопка геймпада, открывающая и закрывающая панель (None — выключено).");
+            CombatPanelScale = Config.Bind("Combat", "PanelScale", 1f, new ConfigDescription(
+                "Combat analyzer panel size.\nРазмер панели боевого анализатора.",
+                new AcceptableValueRange<float>(0.5f, 3f)));
         }
 
         /// <summary>
@@ -201,6 +236,7 @@ namespace Brimevel.Iconsee
             Net.Add(ShipMarkers.Register);
             Net.Add(TeamHud.Register);
             Net.Add(DeathMessages.Register);
+            Net.Add(CombatSync.Register);
 
             // All patches share one Harmony instance keyed by the plugin GUID.
             Harmony harmony = new Harmony(PluginGuid);
@@ -227,6 +263,7 @@ namespace Brimevel.Iconsee
             TryPatch(harmony, typeof(FejdStartup), "Start", null, typeof(FejdStartupPatches), "IntroSkipPrefix", true, false);
             SkipIntro = Config.Bind("Extras", "SkipIntro", false, "Пропускать вступительный ролик при запуске игры.");
             TryPatch(harmony, typeof(FejdStartup), "SetupGui", null, typeof(FejdStartupPatches), "IntroButtonPostfix", false, false);
+            CombatPatches.Apply(harmony);
 
             // Field lookups are checked once at startup, so reflection problems show up in the log
             // early rather than during play.
@@ -234,6 +271,7 @@ namespace Brimevel.Iconsee
             // Changing the color in the config triggers an immediate broadcast instead of waiting
             // up to the 10 s broadcast interval.
             IconArmorColor.SettingChanged += (s, e) => ColorSync.OnOwnColorChanged();
+            Application.onBeforeRender += CombatCursor.OnBeforeRender;
         }
 
         // Patch one method; a missing method or a failed patch only writes a warning.
@@ -262,9 +300,9 @@ namespace Brimevel.Iconsee
                 // updating the string silently fails into the catch.
                 HarmonyMethod patch = new HarmonyMethod(patchClass, patchName, null);
                 if (prefix)
-                    harmony.Patch(original, patch, null, null, null, null);
+                    harmony.Patch(original, patch, null, null, null);
                 else
-                    harmony.Patch(original, null, patch, null, null, null);
+                    harmony.Patch(original, null, patch, null, null);
             }
             catch (Exception e)
             {

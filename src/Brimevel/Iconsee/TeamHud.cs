@@ -89,6 +89,7 @@ namespace Brimevel.Iconsee
         private static readonly List<Row> Rows = new List<Row>();
         private static Vector2 panelPos;
         private static float lastAttacked = -100f;
+        internal static float LastAttacked => lastAttacked;
         private static float nextLayout;
         private static float nextSend;
         private static bool hadPlayer;
