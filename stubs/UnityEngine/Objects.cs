@@ -25,7 +25,11 @@ namespace UnityEngine
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
-        public static void DontDestroyOnLoad(Object o) { }
+        public static void DontDestroyOnLoad(Object o)
+        {
+            GameObject go = o as GameObject ?? (o as Component)?.gameObject;
+            if (go != null) go.keepOnLoad = true;
+        }
 
         public static void Destroy(Object o)
         {
@@ -57,8 +61,18 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
+        // Every live object, for the host.
+        public static GameObject[] AllObjects => All.ToArray();
         private readonly List<Component> components = new List<Component>();
         private bool active = true;
+        internal bool keepOnLoad;
+
+        // Leaving a scene: every root object not kept with DontDestroyOnLoad goes.
+        public static void UnloadScene()
+        {
+            foreach (GameObject go in All.ToArray())
+                if (go.transform.parent == null && !go.keepOnLoad) go.DestroyTree();
+        }
 
         public GameObject() : this("New Game Object") { }
 
