@@ -72,6 +72,8 @@ namespace Host
             z.Set("playerName", playerName);
             z.Set("playerID", StableId(playerName));
             Player.m_localPlayer = Local;
+            if (SavedPins.TryGetValue(worldName + "/" + playerName, out var pins))
+                foreach (var (pos, type, name) in pins) Minimap.instance.AddPin(pos, type, name, true, false);
             controller = Local.gameObject.AddComponent<PlayerController>();
             UpdateCamera();
         }
@@ -85,8 +87,13 @@ namespace Host
 
         public static float Ground(float x, float z) => WorldGenerator.instance.GetHeight(x, z);
 
+        // The game keeps the saved pins of each world in the player's profile.
+        private static readonly Dictionary<string, List<(Vector3, Minimap.PinType, string)>> SavedPins = new Dictionary<string, List<(Vector3, Minimap.PinType, string)>>();
+
         public void Leave()
         {
+            if (Minimap.instance != null && Local != null)
+                SavedPins[ZNet.instance.GetWorldName() + "/" + Local.GetPlayerName()] = Minimap.instance.Pins.Where(p => p.m_save).Select(p => (p.m_pos, p.m_type, p.m_name)).ToList();
             Peer?.Close();
             Peer = null;
             GameObject.UnloadScene();
