@@ -163,10 +163,10 @@ namespace Host
         private static readonly string[] Help =
         {
             "frames N | wait SECONDS | key K | hold K | release K | mouse X Y | click | middle | scroll D",
-            "map open|close | pin X Z TYPE [NAME] | unpin N | pins | move X Y Z | look X Y Z",
+            "map open|close | pin X Z TYPE [NAME] | unpin N | pins | move X Y Z | walk TARGET X Z | look X Y Z",
             "spawn PREFAB X Z [boss|tamed|falling] | chars | hit TARGET AMOUNT [TYPE] [from ATTACKER|none] | kill TARGET",
             "equip axe|pickaxe|sword|rod | attack | place | remove | station X Z | cook | fish | unfish",
-            "set health|eitr|stamina|rested|foods|durability|weight VALUE | die",
+            "set health|eitr|stamina|rested|foods|durability|weight VALUE | die | respawn",
             "sign X Z | portal X Z | edit TARGET | type TEXT | confirm",
             "ship spawn X Z | ship board TARGET | ship leave | ship move TARGET X Z",
             "menu | world | lang NAME | config SECTION KEY VALUE | configfile | ui | players | quit",
@@ -201,6 +201,7 @@ namespace Host
                 case "unpin": Minimap.instance.RemovePin(Minimap.instance.Pins[int.Parse(a[1], Inv)]); Frame(); break;
                 case "pins": PrintPins(); break;
                 case "move": me.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3])); Frame(); break;
+                case "walk": Target(a[1]).transform.position = new Vector3(F(a[2]), World.Ground(F(a[2]), F(a[3])), F(a[3])); Frame(); break;
                 case "look": Game.Look(new Vector3(F(a[1]), F(a[2]), F(a[3]))); Frame(); break;
                 case "spawn": Spawn(a); break;
                 case "chars":
@@ -231,6 +232,7 @@ namespace Host
                 case "unfish": foreach (FishingFloat f in FishingFloat.GetAllInstances().ToArray()) UnityEngine.Object.Destroy(f.gameObject); Frame(); break;
                 case "set": Set(a[1], rest.Substring(a[1].Length).Trim()); Frame(); break;
                 case "die": me.SetHealth(0f); Frames(2); break;
+                case "respawn": me.GetComponent<ZNetView>().GetZDO().Set("dead", false); me.SetHealth(me.GetMaxHealth()); Frame(); break;
                 case "sign":
                 case "portal":
                     var obj = Game.Spawn(a[0], new Vector3(F(a[1]), World.Ground(F(a[1]), F(a[2])), F(a[2])), null);
@@ -292,8 +294,9 @@ namespace Host
             var hit = new HitData { m_point = target.GetCenterPoint() };
             string type = a.Length > 3 && a[3] != "from" ? a[3].ToLowerInvariant() : "blunt";
             int fromAt = Array.IndexOf(a, "from");
-            Character attacker = fromAt < 0 ? Game.Local : a[fromAt + 1] == "none" ? null : Target(a[fromAt + 1]).GetComponent<Character>();
             FieldInfo channel = typeof(HitData.DamageTypes).GetField("m_" + type);
+            // A plain hit comes from the local player, a hit type (fall, drowning, ...) from nobody.
+            Character attacker = fromAt >= 0 ? (a[fromAt + 1] == "none" ? null : Target(a[fromAt + 1]).GetComponent<Character>()) : channel != null ? Game.Local : null;
             if (channel != null)
             {
                 object d = hit.m_damage;

@@ -2,9 +2,11 @@
 // plain implementations of the members the plugin calls, for the host start and the tests.
 using System;
 using System.Globalization;
+using Newtonsoft.Json;
 
 namespace UnityEngine
 {
+    [JsonObject(MemberSerialization.Fields)]
     public struct Vector2
     {
         public float x, y;
@@ -31,6 +33,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##})", x, y);
     }
 
+    [JsonObject(MemberSerialization.Fields)]
     public struct Vector3
     {
         public float x, y, z;
@@ -61,6 +64,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", x, y, z);
     }
 
+    [JsonObject(MemberSerialization.Fields)]
     public struct Vector2Int : IEquatable<Vector2Int>
     {
         public int x, y;
@@ -70,6 +74,7 @@ namespace UnityEngine
         public override int GetHashCode() => x * 73856093 ^ y * 19349663;
     }
 
+    [JsonObject(MemberSerialization.Fields)]
     public struct Quaternion
     {
         public float x, y, z, w;
@@ -108,6 +113,7 @@ namespace UnityEngine
         }
     }
 
+    [JsonObject(MemberSerialization.Fields)]
     public struct Rect
     {
         public float x, y, width, height;
@@ -126,6 +132,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:0.#}, y:{1:0.#}, w:{2:0.#}, h:{3:0.#})", x, y, width, height);
     }
 
+    [JsonObject(MemberSerialization.Fields)]
     public struct Color
     {
         public float r, g, b, a;
@@ -147,6 +154,7 @@ namespace UnityEngine
         public override string ToString() => "#" + ColorUtility.ToHtmlStringRGBA(this);
     }
 
+    [JsonObject(MemberSerialization.Fields)]
     public struct Color32
     {
         public byte r, g, b, a;

@@ -264,7 +264,8 @@ public class Attack
         float bestDist = 3f;
         foreach (Character c in Character.GetAllCharacters().ToArray())
         {
-            if (c == m_character || c.IsDead()) continue;
+            // No PvP: players are not hit.
+            if (c == m_character || c.IsDead() || c.IsPlayer()) continue;
             float d = Vector3.Distance(c.transform.position, m_character.transform.position);
             if (d <= bestDist) { bestDist = d; best = c; }
         }

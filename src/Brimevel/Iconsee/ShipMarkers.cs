@@ -235,7 +235,8 @@ namespace Brimevel.Iconsee
             finally { removing = false; }
         }
 
-        // The ship button: a small panel beside the clear button's, in the same look.
+        // The ship button: a small panel of the clear button's look, held beside it as its child
+        // so that it moves with MapUI's panels.
         private static void UpdateButton()
         {
             GameObject large = MapAccess.LargeRoot();
@@ -244,7 +245,7 @@ namespace Brimevel.Iconsee
             if (clear == null) return;
             if (panel == null)
             {
-                Image bg = UiUtil.MakeImage(large.transform, "Icons_ShipPanel", new Color(0f, 0f, 0f, 0.6f));
+                Image bg = UiUtil.MakeImage(clear, "Icons_ShipPanel", new Color(0f, 0f, 0f, 0.6f));
                 panel = bg.gameObject;
                 button = UiUtil.MakeImage(panel.transform, "ShipButton", Color.white);
                 button.preserveAspect = true;
@@ -257,15 +258,15 @@ namespace Brimevel.Iconsee
             panelImage.sprite = clearImage.sprite;
             panelImage.type = clearImage.type;
             panelImage.color = clearImage.color;
-            RectTransform c = (RectTransform)clear, p = (RectTransform)panel.transform;
-            p.anchorMin = c.anchorMin;
-            p.anchorMax = c.anchorMax;
-            p.pivot = c.pivot;
-            p.sizeDelta = c.sizeDelta;
+            Vector2 size = ((RectTransform)clear).sizeDelta;
+            RectTransform p = (RectTransform)panel.transform;
+            p.anchorMin = new Vector2(0.5f, 0.5f);
+            p.anchorMax = new Vector2(0.5f, 0.5f);
+            p.pivot = new Vector2(0.5f, 0.5f);
+            p.sizeDelta = size;
             // Left of the clear panel, with a tenth of its width between them.
-            p.anchoredPosition = c.anchoredPosition - new Vector2(c.sizeDelta.x * 1.1f, 0f);
-            panel.transform.SetAsLastSibling();
-            UiUtil.Stretch(button.rectTransform, c.sizeDelta.x * 0.15f);
+            p.anchoredPosition = new Vector2(-size.x * 1.1f, 0f);
+            UiUtil.Stretch(button.rectTransform, size.x * 0.15f);
             if (button.sprite == null) button.sprite = ShipSprite();
             button.color = Plugin.ShowShipMarkers.Value ? Color.white : new Color(0.45f, 0.45f, 0.45f, 1f);
         }
