@@ -359,6 +359,8 @@ namespace UnityEngine
                 RectTransform p = ParentRect;
                 if (p == null) return base.localPosition;
                 Rect pr = p.rect;
+                UI.VerticalLayoutGroup group = p.gameObject.GetComponent<UI.VerticalLayoutGroup>();
+                if (group != null && group.enabled) return group.Place(this, pr);
                 Vector2 anchorRef = new Vector2(
                     pr.xMin + pr.width * (anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x),
                     pr.yMin + pr.height * (anchorMin.y + (anchorMax.y - anchorMin.y) * pivot.y));

@@ -147,6 +147,24 @@ namespace UnityEngine.UI
         }
     }
 
+    // Stacks the active children from the top in sibling order, centred, spacing apart.
+    public class VerticalLayoutGroup : UIBehaviour
+    {
+        public float spacing { get; set; }
+
+        internal Vector3 Place(RectTransform child, Rect parentRect)
+        {
+            float y = parentRect.yMax;
+            foreach (Transform t in transform.children)
+            {
+                if (!(t is RectTransform r) || !t.gameObject.activeSelf) continue;
+                if (r == child) return new Vector3(parentRect.center.x + (r.pivot.x - 0.5f) * r.sizeDelta.x, y - r.sizeDelta.y * (1f - r.pivot.y), 0f);
+                y -= r.sizeDelta.y + spacing;
+            }
+            return Vector3.zero;
+        }
+    }
+
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }

@@ -197,22 +197,28 @@ public class FejdStartup : MonoBehaviour
     {
         m_mainMenu = new GameObject("MainMenu", typeof(RectTransform));
         m_mainMenu.AddComponent<Canvas>();
+        var column = new GameObject("Buttons", typeof(RectTransform));
+        column.transform.SetParent(m_mainMenu.transform, false);
+        ((RectTransform)column.transform).sizeDelta = new Vector2(240f, 400f);
+        ((RectTransform)column.transform).anchoredPosition = new Vector2(-600f, 0f);
+        column.AddComponent<VerticalLayoutGroup>().spacing = 10f;
         string[] captions = { "Start game", "Settings", "Show player.log", "Exit" };
         for (int i = 0; i < captions.Length; i++)
         {
             var b = new GameObject("Button" + i, typeof(RectTransform), typeof(Image), typeof(Button));
-            b.transform.SetParent(m_mainMenu.transform, false);
-            var rt = (RectTransform)b.transform;
-            rt.sizeDelta = new Vector2(240f, 40f);
-            rt.anchoredPosition = new Vector2(-600f, 100f - i * 50f);
+            b.transform.SetParent(column.transform, false);
+            ((RectTransform)b.transform).sizeDelta = new Vector2(240f, 40f);
             b.AddComponent<EventTrigger>();
             string caption = captions[i];
             b.GetComponent<Button>().onClick.AddListener(() => GameLog.Write("game", "menu: " + caption));
             var t = new GameObject("Text", typeof(RectTransform));
-            t.transform.SetParent(rt, false);
+            t.transform.SetParent(b.transform, false);
+            UI_Stretch((RectTransform)t.transform);
             t.AddComponent<TextMeshProUGUI>().text = caption;
         }
     }
+
+    private static void UI_Stretch(RectTransform rt) { rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero; }
 
     public void Boot() { Start(); SetupGui(); }
 }

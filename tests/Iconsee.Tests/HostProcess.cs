@@ -17,9 +17,11 @@ namespace Iconsee.Tests
         private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         public readonly List<string> All = new List<string>();
         public readonly string Data;
+        private readonly bool ownData;
 
         public HostProcess(string data = null, params string[] args)
         {
+            ownData = data == null;
             Data = data ?? NewDataDir();
             var psi = new ProcessStartInfo("dotnet")
             {
@@ -113,7 +115,7 @@ namespace Iconsee.Tests
             }
             catch (Exception) { }
             process.Dispose();
-            try { Directory.Delete(Data, true); } catch (Exception) { }
+            if (ownData) try { Directory.Delete(Data, true); } catch (Exception) { }
         }
     }
 }
