@@ -294,7 +294,7 @@ namespace Host
             var hit = new HitData { m_point = target.GetCenterPoint() };
             string type = a.Length > 3 && a[3] != "from" ? a[3].ToLowerInvariant() : "blunt";
             int fromAt = Array.IndexOf(a, "from");
-            FieldInfo channel = typeof(HitData.DamageTypes).GetField("m_" + type);
+            FieldInfo channel = typeof(HitData.DamageTypes).GetField("m_" + type, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
             // A plain hit comes from the local player, a hit type (fall, drowning, ...) from nobody.
             Character attacker = fromAt >= 0 ? (a[fromAt + 1] == "none" ? null : Target(a[fromAt + 1]).GetComponent<Character>()) : channel != null ? Game.Local : null;
             if (channel != null)
