@@ -136,6 +136,9 @@ namespace Iconsee.Tests
             var (a, b) = HostProcess.Pair(extra: "--quiet-rpc");
             using (a) using (b)
             {
+                // Joined: each host has the other's player.
+                Assert.Contains(a.Run("players"), l => l.StartsWith("[player] Bjorn"));
+                Assert.Contains(b.Run("players"), l => l.StartsWith("[player] Astrid"));
                 b.Run("move 20 40 0");
                 HostProcess.Both(a, b, "wait 0.5", 2);
                 Assert.DoesNotContain(a.Ui("/Icons_HudMarkers"), l => l.Contains("mapicon_player"));
