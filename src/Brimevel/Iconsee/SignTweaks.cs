@@ -226,17 +226,7 @@ namespace Brimevel.Iconsee
         // A clickable swatch: a ring drawn behind the disc — the ring is the highlight outline.
         private static Image MakeRoundButton(Transform parent, string name, Color fill, UnityEngine.Events.UnityAction onClick)
         {
-            Image holder = UiUtil.MakeImage(parent, name, UiUtil.NoBorder);
-            holder.sprite = IconDraw.Ring();
-            // Only the inner disc takes clicks; the ring only shows selection via its color.
-            holder.raycastTarget = false;
-            Image disc = UiUtil.MakeImage(holder.transform, "Fill", fill);
-            disc.sprite = IconDraw.Disc();
-            UiUtil.Stretch(disc.rectTransform, 3f); // inset for the ring's thickness
-            Button btn = disc.gameObject.AddComponent<Button>();
-            btn.targetGraphic = disc;
-            btn.onClick.AddListener(onClick);
-            return holder;
+            return UiUtil.MakeSwatch(parent, name, fill, onClick);
         }
 
         // Borrow a background (sprite + type + color) from one of the TextInput panel's own

@@ -128,10 +128,11 @@ namespace Brimevel.Iconsee
         {
             Image ring = MakeImage(parent, name, NoBorder);
             ring.sprite = IconDraw.Ring();
+            // Only the inner disc takes clicks; the ring only shows selection via its color.
             ring.raycastTarget = false;
             Image disc = MakeImage(ring.transform, "Fill", color);
             disc.sprite = IconDraw.Disc();
-            Stretch(disc.rectTransform, 3f);
+            Stretch(disc.rectTransform, 3f); // inset for the ring's thickness
             Button btn = disc.gameObject.AddComponent<Button>();
             btn.targetGraphic = disc;
             btn.onClick.AddListener(onClick);
