@@ -143,6 +143,7 @@ namespace Host
             lateUpdate.Invoke(plugin, null);
             Application.InvokeOnBeforeRender();
             if (ZNet.instance != null) Game.AfterFrame();
+            UnityEngine.Object.DestroyPending();
             Input.EndFrame();
         }
 
@@ -281,6 +282,8 @@ namespace Host
                 go = c.gameObject;
                 ZDO z = go.GetComponent<ZNetView>().GetZDO();
                 if (flag == "tamed") { z.Set("tamed", true); z.Set("follow", Game.Local.GetPlayerName()); }
+                // The flag rides on the record, so the other host makes its copy a boss too.
+                if (flag == "boss") { z.Set("host.boss", true); go.GetComponent<Character>().m_boss = true; }
             }
             Print("[host] spawned " + Game.Name(go) + " " + go.name + (go.GetComponent<ZNetView>() != null ? " " + go.GetComponent<ZNetView>().GetZDO().m_uid : ""));
             Frame();

@@ -134,7 +134,7 @@ namespace Host
                 var c = (Character)go.AddComponent(info.boss ? typeof(Character) : typeof(Humanoid));
                 c.m_name = info.token;
                 c.m_health = info.health;
-                c.m_boss = info.boss;
+                c.m_boss = info.boss || zdo.GetBool("host.boss");
                 go.AddComponent<MonsterAI>();
                 var col = go.AddComponent<SphereCollider>();
                 col.center = Vector3.up;

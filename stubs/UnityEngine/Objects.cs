@@ -31,11 +31,25 @@ namespace UnityEngine
             if (go != null) go.keepOnLoad = true;
         }
 
+        // As in Unity, the object goes after the current frame's update, not during the call.
+        private static readonly List<Object> pendingDestroy = new List<Object>();
+
         public static void Destroy(Object o)
         {
-            if (o is Component c && !(o is Transform)) { c.gameObject.RemoveComponent(c); c.destroyed = true; return; }
-            GameObject go = o as GameObject ?? (o as Component)?.gameObject;
-            go?.DestroyTree();
+            if (!ReferenceEquals(o, null)) pendingDestroy.Add(o);
+        }
+
+        // The host calls this at the end of each frame.
+        public static void DestroyPending()
+        {
+            Object[] due = pendingDestroy.ToArray();
+            pendingDestroy.Clear();
+            foreach (Object o in due)
+            {
+                if (o is Component c && !(o is Transform)) { c.gameObject.RemoveComponent(c); c.destroyed = true; continue; }
+                GameObject go = o as GameObject ?? (o as Component)?.gameObject;
+                go?.DestroyTree();
+            }
         }
 
         public static GameObject Instantiate(GameObject original, Transform parent)

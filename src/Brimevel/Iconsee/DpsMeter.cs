@@ -91,6 +91,8 @@ internal sealed class DpsMeter
     {
         _window.Clear();
         _windowSum = 0;
+        _peaks.Clear();
+        _maxDps = 0f;
         _total = 0;
         _start = 0;
         _lastCombat = 0;
