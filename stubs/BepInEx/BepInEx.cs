@@ -53,8 +53,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string name) { SourceName = name; }
         private void Write(string level, object data) => Written?.Invoke(level, SourceName, data);
         public void LogInfo(object data) => Write("Info", data);
-        public void LogMessage(object data) => Write("Message", data);
-        public void LogDebug(object data) => Write("Debug", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
     }
@@ -131,7 +129,6 @@ namespace BepInEx.Configuration
                 this.value = value;
                 ConfigFile.Save();
                 SettingChanged?.Invoke(this, new SettingChangedEventArgs(this));
-                ConfigFile.OnChanged(this);
             }
         }
 
@@ -145,7 +142,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, string> saved = new Dictionary<string, string>();
         private readonly BepInPlugin owner;
         public string ConfigFilePath { get; }
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public IEnumerable<ConfigEntryBase> Entries => entries;
 
         public ConfigFile(string path, BepInPlugin owner)
@@ -194,8 +190,6 @@ namespace BepInEx.Configuration
             entry = entries.FirstOrDefault(e => e.Section == section && e.Key == key);
             return entry != null;
         }
-
-        internal void OnChanged(ConfigEntryBase e) => SettingChanged?.Invoke(this, new SettingChangedEventArgs(e));
 
         public void Save()
         {
@@ -261,8 +255,6 @@ namespace BepInEx.Configuration
 
         // Down on the frame the main key goes down while every modifier is held.
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey);
 
         public override string ToString()
             => MainKey == KeyCode.None ? "" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers).Select(k => k.ToString()));

@@ -390,11 +390,18 @@ namespace Host
             Frame();
         }
 
+        // Where the rect shows on the screen: a camera or world-space canvas is seen through its camera.
         private static Rect ScreenRect(RectTransform rt)
         {
+            Transform root = rt;
+            while (root.parent != null) root = root.parent;
+            Canvas canvas = root.GetComponent<Canvas>();
+            Camera cam = canvas == null ? null : canvas.renderMode == RenderMode.WorldSpace ? Camera.main
+                : canvas.renderMode == RenderMode.ScreenSpaceCamera ? canvas.worldCamera : null;
             var c = new Vector3[4];
             rt.GetWorldCorners(c);
-            return Rect.MinMaxRect(Math.Min(c[0].x, c[2].x), Math.Min(c[0].y, c[2].y), Math.Max(c[0].x, c[2].x), Math.Max(c[0].y, c[2].y));
+            Vector2[] s = c.Select(p => RectTransformUtility.WorldToScreenPoint(cam, p)).ToArray();
+            return Rect.MinMaxRect(s.Min(p => p.x), s.Min(p => p.y), s.Max(p => p.x), s.Max(p => p.y));
         }
 
         private static void PrintPins()

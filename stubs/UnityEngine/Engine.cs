@@ -21,34 +21,30 @@ namespace UnityEngine
         public static float deltaTime = 1f / 60f;
         public static float unscaledDeltaTime = 1f / 60f;
         public static int frameCount;
-        public static float fixedDeltaTime = 0.02f;
     }
 
     public static class Input
     {
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         public static Vector3 mousePosition;
         public static Vector2 mouseScrollDelta;
 
         public static bool GetKey(KeyCode k) => Held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => Up.Contains(k);
         public static bool GetMouseButton(int b) => Held.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => Down.Contains(KeyCode.Mouse0 + b);
 
         // Host side: press, hold and release keys; Down/Up last one frame.
         public static void Press(KeyCode k) { Held.Add(k); Down.Add(k); }
-        public static void Release(KeyCode k) { if (Held.Remove(k)) Up.Add(k); }
-        public static void EndFrame() { Down.Clear(); Up.Clear(); mouseScrollDelta = Vector2.zero; }
+        public static void Release(KeyCode k) => Held.Remove(k);
+        public static void EndFrame() { Down.Clear(); mouseScrollDelta = Vector2.zero; }
     }
 
     public static class Application
     {
         public static bool isFocused = true;
         public static event Action onBeforeRender;
-        public static string persistentDataPath = ".";
         public static void InvokeOnBeforeRender() => onBeforeRender?.Invoke();
     }
 
@@ -75,35 +71,39 @@ namespace UnityEngine
             float f = Screen.height * 0.5f / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
             return new Vector3(Screen.width * 0.5f + v.x / v.z * f, Screen.height * 0.5f + v.y / v.z * f, v.z);
         }
-
-        public Ray ScreenPointToRay(Vector3 s)
-        {
-            float f = Screen.height * 0.5f / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
-            Vector3 local = new Vector3((s.x - Screen.width * 0.5f) / f, (s.y - Screen.height * 0.5f) / f, 1f);
-            return new Ray(transform.position, (transform.rotation * local).normalized);
-        }
     }
 
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 o, Vector3 d) { origin = o; direction = d; }
-    }
-
-    // A canvas root covers the screen in pixels, so world positions of its UI are screen points.
+    // A root canvas in a screen-space mode covers the screen: an overlay one in pixels, a camera
+    // one at its plane in front of its camera, scaled so that a canvas unit shows as a pixel. A
+    // world-space canvas keeps its own position and size, in world units.
     public class Canvas : Behaviour, INeedsRect
     {
-        public RenderMode renderMode;
+        private RenderMode mode;
+        private Camera cam;
+        private float plane = 100f;
+        public RenderMode renderMode { get => mode; set { mode = value; Layout(); } }
+        public Camera worldCamera { get => cam; set { cam = value; Layout(); } }
+        public float planeDistance { get => plane; set { plane = value; Layout(); } }
         public int sortingOrder;
-        public Camera worldCamera;
-        public float planeDistance = 100f;
         public float scaleFactor = 1f;
 
-        internal override void OnAdded()
+        internal override void OnAdded() => Layout();
+
+        private void Layout()
         {
             var rt = (RectTransform)transform;
-            if (rt.parent != null) return;
+            if (rt.parent != null || mode == RenderMode.WorldSpace) return;
             rt.sizeDelta = new Vector2(Screen.width, Screen.height);
+            if (mode == RenderMode.ScreenSpaceCamera && cam != null)
+            {
+                float unit = 2f * plane * (float)Math.Tan(cam.fieldOfView * Mathf.Deg2Rad * 0.5f) / Screen.height;
+                rt.localRotation = cam.transform.rotation;
+                rt.localScale = new Vector3(unit, unit, unit);
+                rt.localPosition = cam.transform.position + cam.transform.forward * plane;
+                return;
+            }
+            rt.localRotation = Quaternion.identity;
+            rt.localScale = Vector3.one;
             rt.localPosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
         }
     }
@@ -205,7 +205,6 @@ namespace UnityEngine
     }
 
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
 
     public class Texture2D : Object
@@ -214,19 +213,14 @@ namespace UnityEngine
         public int width { get; private set; }
         public int height { get; private set; }
         public FilterMode filterMode;
-        public TextureWrapMode wrapMode;
         public bool isReadable = true;
 
         public Texture2D(int width, int height) { Reinitialize(width, height); }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
 
         public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; return true; }
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] p) => pixels = (Color32[])p.Clone();
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color[] GetPixels() { var r = new Color[pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = pixels[i]; return r; }
-        public void SetPixels(Color[] p) { for (int i = 0; i < p.Length && i < pixels.Length; i++) pixels[i] = p[i]; }
         public void Apply() { }
     }
 

@@ -242,7 +242,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -259,7 +258,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public System.Collections.IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
@@ -434,6 +432,9 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) =>
+            cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
+
         public static bool RectangleContainsScreenPoint(RectTransform rt, Vector2 point, Camera cam)
         {
             var c = new Vector3[4];

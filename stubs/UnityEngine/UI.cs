@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 }
 
 namespace UnityEngine.Events
@@ -21,7 +20,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction a) => listeners.Add(a);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
     }
 }
@@ -92,7 +90,6 @@ namespace UnityEngine.UI
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class Text : MaskableGraphic
@@ -103,8 +100,6 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
-        public bool supportRichText { get; set; } = true;
         // No glyph metrics here: half the font size per character of the longest line.
         public float preferredWidth => TextMetrics.Width(text, fontSize);
     }
@@ -123,7 +118,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public class Outline : Shadow { }

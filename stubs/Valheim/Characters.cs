@@ -26,7 +26,6 @@ public class HitData
     public HitType m_hitType;
     public ZDOID m_attacker;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public int m_toolTier;
     public Skills.SkillType m_skill;
 
@@ -147,7 +146,6 @@ public class Humanoid : Character
     protected readonly Inventory m_inventory = new Inventory();
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
 
     public void EquipItem(ItemDrop.ItemData item)
     {
@@ -289,8 +287,6 @@ public struct Vector2i
 
 public class ItemDrop : MonoBehaviour
 {
-    public ItemData m_itemData = new ItemData();
-
     public class ItemData
     {
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }

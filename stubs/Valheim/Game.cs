@@ -13,10 +13,7 @@ using UnityEngine.UI;
 
 namespace Splatform
 {
-    public struct PlatformUserID
-    {
-        public string m_userID;
-    }
+    public struct PlatformUserID { }
 }
 
 public static class GameLog
@@ -277,7 +274,6 @@ public class CookingStation : MonoBehaviour
         return true;
     }
 
-    public bool Interact(Humanoid user) => OnInteract(user);
     public bool AddFood(Humanoid user, ItemDrop.ItemData item) => OnAddFoodSwitch(null, user, item);
 }
 
@@ -293,7 +289,6 @@ public class Ship : MonoBehaviour
         return null;
     }
 
-    public bool IsPlayerInBoat(Player p) => m_players.Contains(p);
     public void Board(Player p) { if (!m_players.Contains(p)) m_players.Add(p); }
     public void Leave(Player p) => m_players.Remove(p);
 

@@ -48,6 +48,9 @@ namespace Iconsee.Tests
             h.Run("look 100 43 50");
             string label = h.Ui("/Icons_HudMarkers").Single(l => l.Contains("/Label"));
             Assert.Contains("text \"Home  112 m\"", label);
+            // Behind the player it is drawn on the depth canvas, still where the pin shows on the screen.
+            float[] behind = Rect(h.Ui("/Icons_HudMarkers_Depth/Marker ").Single());
+            Assert.Equal(new[] { 944f, 32f }, new[] { behind[0], behind[2] }.Select(v => System.MathF.Round(v)));
             h.Run("look -100 43 -50");
             float[] r = Rect(h.Ui("/Icons_HudMarkers").Single(l => l.EndsWith("sprite mapicon_icon0")));
             Assert.True(r[1] < 60f || r[0] < 60f || r[0] + r[2] > 1860f || r[1] + r[3] > 1020f, "clamped to the edge: " + string.Join(",", r));

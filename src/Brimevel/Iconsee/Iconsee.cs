@@ -62,7 +62,7 @@ namespace Brimevel.Iconsee
                 Camera cam = Ctx.Cam;
                 float depth = cam.transform.InverseTransformPoint(Ctx.PlayerPos).z;
                 depthCanvas.worldCamera = cam;
-                // Places the world-space canvas 0.35 units beyond the player's depth along the
+                // Places the camera-space canvas 0.35 units beyond the player's depth along the
                 // camera's forward axis, so markers parented to it render behind the character.
                 // The clamp keeps the plane inside the camera's clip range; at 10 units deep it
                 // sits at 10.35.
@@ -132,7 +132,7 @@ namespace Brimevel.Iconsee
             if (overlayGo != null) return;
             overlayGo = NewCanvas("Icons_HudMarkers", RenderMode.ScreenSpaceOverlay, out Canvas canvas);
             overlayRoot = (RectTransform)overlayGo.transform;
-            depthGo = NewCanvas("Icons_HudMarkers_Depth", RenderMode.WorldSpace, out depthCanvas);
+            depthGo = NewCanvas("Icons_HudMarkers_Depth", RenderMode.ScreenSpaceCamera, out depthCanvas);
             depthRoot = (RectTransform)depthGo.transform;
             // Pooled markers belong to the previous canvases. Clearing the pool here makes Get
             // build new ones under the new overlay root.

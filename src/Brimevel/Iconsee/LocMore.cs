@@ -60,6 +60,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "Échec de la lecture des marqueurs de navires : ",
 			["log.combatSaveFailed"] = "Échec de l'enregistrement de l'historique de combat : ",
 			["log.combatLoadFailed"] = "Échec de la lecture de l'historique de combat (enregistrements ignorés ou erreur) : ",
+			["log.panelFallback"] = "Colonne des icônes de la carte introuvable, les panneaux sont placés au bord droit.",
 		},
 		["de"] = new()
 		{
@@ -110,6 +111,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "Schiffsmarker konnten nicht gelesen werden: ",
 			["log.combatSaveFailed"] = "Kampfverlauf konnte nicht gespeichert werden: ",
 			["log.combatLoadFailed"] = "Kampfverlauf konnte nicht gelesen werden (Einträge übersprungen oder Fehler): ",
+			["log.panelFallback"] = "Spalte der Kartensymbole nicht gefunden, die Leisten werden am rechten Rand platziert.",
 		},
 		["es"] = new()
 		{
@@ -160,6 +162,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "No se pudieron leer las marcas de barcos: ",
 			["log.combatSaveFailed"] = "No se pudo guardar el historial de combate: ",
 			["log.combatLoadFailed"] = "No se pudo leer el historial de combate (registros omitidos o error): ",
+			["log.panelFallback"] = "No se encontró la columna de iconos del mapa, los paneles se colocan en el borde derecho.",
 		},
 		["zh"] = new()
 		{
@@ -210,6 +213,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "无法读取船只标记：",
 			["log.combatSaveFailed"] = "无法保存战斗历史：",
 			["log.combatLoadFailed"] = "无法读取战斗历史（已跳过记录或出错）：",
+			["log.panelFallback"] = "未找到地图图标栏，面板放置在右侧边缘。",
 		},
 		["tr"] = new()
 		{
@@ -260,6 +264,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "Gemi işaretleri okunamadı: ",
 			["log.combatSaveFailed"] = "Savaş geçmişi kaydedilemedi: ",
 			["log.combatLoadFailed"] = "Savaş geçmişi okunamadı (kayıtlar atlandı veya hata): ",
+			["log.panelFallback"] = "Harita simge sütunu bulunamadı, paneller sağ kenara yerleştirildi.",
 		},
 		["ja"] = new()
 		{
@@ -310,6 +315,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "船マーカーを読み込めませんでした：",
 			["log.combatSaveFailed"] = "戦闘履歴を保存できませんでした：",
 			["log.combatLoadFailed"] = "戦闘履歴を読み込めませんでした（記録をスキップ、またはエラー）：",
+			["log.panelFallback"] = "マップのアイコン列が見つかりません。パネルは右端に配置されます。",
 		},
 		["pt"] = new()
 		{
@@ -360,6 +366,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "Falha ao ler os marcadores de navios: ",
 			["log.combatSaveFailed"] = "Falha ao salvar o histórico de combate: ",
 			["log.combatLoadFailed"] = "Falha ao ler o histórico de combate (registros ignorados ou erro): ",
+			["log.panelFallback"] = "Coluna de ícones do mapa não encontrada, os painéis são colocados na borda direita.",
 		},
 		["uk"] = new()
 		{
@@ -410,6 +417,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "Не вдалося прочитати мітки кораблів: ",
 			["log.combatSaveFailed"] = "Не вдалося зберегти історію боїв: ",
 			["log.combatLoadFailed"] = "Не вдалося прочитати історію боїв (пропущені записи або помилка): ",
+			["log.panelFallback"] = "Стовпець значків мапи не знайдено, панелі розміщено біля правого краю.",
 		},
 		["it"] = new()
 		{
@@ -460,6 +468,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "Impossibile leggere i marcatori delle navi: ",
 			["log.combatSaveFailed"] = "Impossibile salvare la cronologia dei combattimenti: ",
 			["log.combatLoadFailed"] = "Impossibile leggere la cronologia dei combattimenti (record saltati o errore): ",
+			["log.panelFallback"] = "Colonna delle icone della mappa non trovata, i pannelli sono posizionati sul bordo destro.",
 		},
 		["ko"] = new()
 		{
@@ -510,6 +519,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "배 표시를 읽지 못했습니다: ",
 			["log.combatSaveFailed"] = "전투 기록을 저장하지 못했습니다: ",
 			["log.combatLoadFailed"] = "전투 기록을 읽지 못했습니다 (기록 건너뜀 또는 오류): ",
+			["log.panelFallback"] = "지도 아이콘 열을 찾을 수 없어 패널을 오른쪽 가장자리에 배치합니다.",
 		},
 		["pl"] = new()
 		{
@@ -560,6 +570,7 @@ internal static class LocMore
 			["log.shipsLoadFailed"] = "Nie udało się odczytać znaczników statków: ",
 			["log.combatSaveFailed"] = "Nie udało się zapisać historii walk: ",
 			["log.combatLoadFailed"] = "Nie udało się odczytać historii walk (pominięte wpisy lub błąd): ",
+			["log.panelFallback"] = "Nie znaleziono kolumny ikon mapy, panele umieszczono przy prawej krawędzi.",
 		},
 	};
 }

@@ -60,6 +60,7 @@ namespace Brimevel.Iconsee
 
         internal static void Register(ZRoutedRpc rpc)
         {
+            if (dirty) Save();
             RemovePins();
             Ships.Clear();
             Forgotten.Clear();

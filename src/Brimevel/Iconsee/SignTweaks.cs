@@ -56,10 +56,10 @@ namespace Brimevel.Iconsee
 
         internal static void Tick()
         {
-            if (!Plugin.SignStyle.Value || !Available) return;
-            // Hides the tile whenever the text box closes or the receiver isn't a sign, but keeps
-            // the object so reopening skips a rebuild.
-            if (!TextInput.IsVisible() || !isSign)
+            if (!Available) return;
+            // Hides the tile whenever the option is off, the text box closes or the receiver isn't
+            // a sign, but keeps the object so reopening skips a rebuild.
+            if (!Plugin.SignStyle.Value || !TextInput.IsVisible() || !isSign)
             {
                 if (panel != null && panel.activeSelf) panel.SetActive(false);
                 return;
