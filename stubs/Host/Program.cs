@@ -169,7 +169,7 @@ namespace Host
             "equip axe|pickaxe|sword|rod | attack | place | remove | station X Z | cook | fish | unfish",
             "set health|eitr|stamina|rested|foods|durability|weight VALUE | die | respawn",
             "sign X Z | portal X Z | edit TARGET | type TEXT | confirm",
-            "ship spawn X Z | ship board TARGET | ship leave | ship move TARGET X Z",
+            "ship spawn X Z | ship board TARGET | ship leave | ship move TARGET X Z | recv METHOD [\"ARG\",...]",
             "menu | world | lang NAME | config SECTION KEY VALUE | configfile | ui | players | quit",
         };
 
@@ -243,6 +243,8 @@ namespace Host
                 case "type": TextInput.instance.Type(rest); Frame(); break;
                 case "confirm": TextInput.instance.OnEnter(); Frame(); break;
                 case "ship": Ship(a); break;
+                // A routed call as it arrives from a peer (uid 1): the method, then its string arguments as a JSON array.
+                case "recv": ZRoutedRpc.instance.Deliver(1L, ZDOID.None, a[1], Newtonsoft.Json.Linq.JArray.Parse(rest.Substring(a[1].Length)).Select(t => (object)(string)t).ToArray()); Frame(); break;
                 case "menu": Game.Leave(); ShowMenu(); Frames(2); break;
                 case "world": EnterWorld(); break;
                 case "lang": Localization.instance.m_language = a[1]; Frame(); break;

@@ -133,5 +133,22 @@ namespace Iconsee.Tests
             Assert.Equal(first, Cell(h, 1, 0));
             h.AssertNoErrors();
         }
+
+        [Fact]
+        public void BossFightEndsWithoutAPlayersLastHitAndTheBossFlagMakesAnExtraBoss()
+        {
+            using var h = new HostProcess(null, "--quiet-rpc");
+            h.Run("spawn Eikthyr 0 10");
+            h.Run("spawn Wolf 2 2");
+            h.Run("hit c1 100 from c2");
+            h.Run("kill c1");
+            Assert.Contains(h.All, l => l.Contains("Combat Analyzer: fight finished: Eikthyr, players=0, stored=True"));
+            h.Run("config Combat ExtraBosses Troll");
+            h.Run("spawn Troll 3 3 boss");
+            h.Run("hit c3 50");
+            h.Run("kill c3");
+            Assert.Contains(h.All, l => l.Contains("Combat Analyzer: fight finished: Troll, players=1, stored=True"));
+            h.AssertNoErrors();
+        }
     }
 }

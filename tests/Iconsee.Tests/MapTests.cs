@@ -103,5 +103,21 @@ namespace Iconsee.Tests
             Assert.Equal(clear[1] + 20f, moved[1], 1);
             h.AssertNoErrors();
         }
+
+        [Fact]
+        public void CorruptTrackedAndShipFilesAreWarnedAboutAndStartEmpty()
+        {
+            string data = HostProcess.NewDataDir();
+            string dir = Path.Combine(data, "config", "Icons");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "Meadows_Viking.json"), "{\"keys\":[\"1000,500\"");
+            File.WriteAllText(Path.Combine(dir, "Meadows_Viking_ships.json"), "ships");
+            using var h = new HostProcess(data, "--quiet-rpc");
+            h.Run("pin 100 50 Icon0 Home");
+            Assert.Contains(h.All, l => l.StartsWith("[log Warning] Failed to read tracked pins: "));
+            Assert.Contains(h.All, l => l.StartsWith("[log Warning] Failed to read ship markers: "));
+            Assert.DoesNotContain(h.Run("pins"), l => l.Contains("color #FF2A2AFF") || l.Contains("mapicon_ship"));
+            h.AssertNoErrors();
+        }
     }
 }

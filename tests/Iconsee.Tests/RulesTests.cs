@@ -129,6 +129,7 @@ namespace Iconsee.Tests
             m.Tick(32.5f);
             Assert.False(m.HasData);
             Assert.Equal(0.0, m.Total);
+            Assert.Equal(0.0, m.MaxDps);
         }
 
         [Fact]
@@ -218,6 +219,62 @@ namespace Iconsee.Tests
             // A plain hit is no tick: nothing is split.
             Tick(HitData.HitType.PlayerHit, 5f, 0f);
             Assert.False(CombatDot.HasSplit);
+        }
+
+        [Fact]
+        public void ToolOfTierZeroIsNoChoppingAndTheLatestActionWins()
+        {
+            Player me = new GameObject("Player").AddComponent<Player>();
+            Player.m_localPlayer = me;
+            try
+            {
+                Time.time = 500f;
+                TeamActivity.Reset();
+                var axe = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_skillType = Skills.SkillType.Axes } };
+                TeamActivity.OnMeleeAttack(new Attack { m_character = me, m_weapon = axe });
+                Assert.Equal(TeamActivity.None, TeamActivity.Current(me));
+                axe.m_shared.m_toolTier = 1;
+                TeamActivity.OnMeleeAttack(new Attack { m_character = me, m_weapon = axe });
+                Assert.Equal(TeamActivity.Chopping, TeamActivity.Current(me));
+                Time.time = 501f;
+                TeamActivity.OnBuildAction(me);
+                Assert.Equal(TeamActivity.Building, TeamActivity.Current(me));
+                Time.time = 502f;
+                TeamActivity.OnCookingAction(me);
+                Assert.Equal(TeamActivity.Cooking, TeamActivity.Current(me));
+                // The build's hold of 4 s is over; cooking holds for 7.5 s.
+                Time.time = 505.5f;
+                Assert.Equal(TeamActivity.Cooking, TeamActivity.Current(me));
+            }
+            finally { Player.m_localPlayer = null; }
+        }
+
+        [Fact]
+        public void GameLanguageIsMatchedByPrefixAndAnUnknownOneIsEnglish()
+        {
+            Localization.instance = new Localization();
+            Plugin.LanguageSetting.Value = LanguageMode.Auto;
+            try
+            {
+                foreach (var (game, code) in new[] { ("Portuguese_Brazilian", "pt"), ("Chinese_Trad", "zh"), ("Swedish", "en"), ("Russian", "ru") })
+                {
+                    Localization.instance.m_language = game;
+                    Assert.Equal(code, Loc.Current);
+                    Assert.NotEqual("log.panelFallback", Loc.T("log.panelFallback"));
+                }
+            }
+            finally { Plugin.LanguageSetting.Value = LanguageMode.English; Localization.instance = null; }
+        }
+
+        [Fact]
+        public void MissingPatchTargetIsWarnedAboutUnlessItIsDeclaredOnly()
+        {
+            var tryPatch = typeof(Plugin).GetMethod("TryPatch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Warnings.Clear();
+            tryPatch.Invoke(null, new object[] { null, typeof(Minimap), "NoSuchMethod", null, typeof(MinimapPatches), "RemovePinPostfix", false, true });
+            Assert.Empty(Warnings);
+            tryPatch.Invoke(null, new object[] { null, typeof(Minimap), "NoSuchMethod", null, typeof(MinimapPatches), "RemovePinPostfix", false, false });
+            Assert.Equal(new[] { "Warning Patch target method not found: Minimap.NoSuchMethod" }, Warnings);
         }
     }
 }

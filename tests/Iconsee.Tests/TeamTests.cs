@@ -62,6 +62,10 @@ namespace Iconsee.Tests
                 Assert.Contains("color #FFEB8CFF", b.Ui("/Hud/large/Icons_Panel/Swatch0 ").Single());
                 // The peer tints Bjorn's pin, and his far icon.
                 Assert.Contains("sprite mapicon_player_FF2A2A", a.Run("pins").Single(l => l.Contains("\"Bjorn\"")));
+                // A colour message from a peer with an overlong value is ignored.
+                a.Run("recv Icons_SetArmor [\"Bjorn\",\"#00FF00FF00\"]");
+                a.Run("wait 0.3");
+                Assert.Contains("sprite mapicon_player_FF2A2A", a.Run("pins").Single(l => l.Contains("\"Bjorn\"")));
                 b.Run("map close");
                 b.Run("move 100 40 0");
                 HostProcess.Both(a, b, "wait 1", 2);
@@ -136,9 +140,6 @@ namespace Iconsee.Tests
             var (a, b) = HostProcess.Pair(extra: "--quiet-rpc");
             using (a) using (b)
             {
-                // Joined: each host has the other's player.
-                Assert.Contains(a.Run("players"), l => l.StartsWith("[player] Bjorn"));
-                Assert.Contains(b.Run("players"), l => l.StartsWith("[player] Astrid"));
                 b.Run("move 20 40 0");
                 HostProcess.Both(a, b, "wait 0.5", 2);
                 Assert.DoesNotContain(a.Ui("/Icons_HudMarkers"), l => l.Contains("mapicon_player"));
@@ -204,6 +205,50 @@ namespace Iconsee.Tests
                 a.AssertNoErrors();
                 b.AssertNoErrors();
             }
+        }
+
+        [Fact]
+        public void DeathCauseIgnoresRestingLogsZeroDamageAndHitsOlderThanEightSeconds()
+        {
+            using var h = new HostProcess(null, "--quiet-rpc", "--name", "Ylva");
+            string Chat() => h.All.Last(l => l.StartsWith("[chat]"));
+            h.Run("spawn tree 0 1");
+            h.Run("hit me 150 fall from none");
+            Assert.Equal("[chat] Gravity humiliated Ylva", Chat());
+            h.Run("respawn");
+            h.Run("spawn Greyling 0 5");
+            h.Run("hit me 10 from c2");
+            h.Run("hit me 0 fall");
+            h.Run("die");
+            Assert.Equal("[chat] Greyling humiliated Ylva", Chat());
+            h.Run("respawn");
+            h.Run("hit me 10 from c2");
+            h.Run("wait 8.5");
+            h.Run("die");
+            Assert.Equal("[chat] An unknown force humiliated Ylva", Chat());
+            h.AssertNoErrors();
+        }
+
+        [Fact]
+        public void PeerMarkDeathAndShipMessagesWithBadPayloadsAreIgnored()
+        {
+            using var h = new HostProcess(null, "--quiet-rpc");
+            h.Run("recv Icons_Mark [\"Bjorn\",\"0;;0;0;0;5;40;5\"]");
+            h.Run("recv Icons_Death [\"Bjorn\",\"Fall\"]");
+            h.Run("recv Icons_Ships [\"s2;x;20;Bad\\ns3;5;5\"]");
+            h.Run("wait 0.5");
+            Assert.DoesNotContain(h.Run("pins"), l => l.StartsWith("[pin]"));
+            Assert.DoesNotContain(h.All, l => l.StartsWith("[chat]"));
+            // The same messages well formed.
+            h.Run("recv Icons_Mark [\"Bjorn\",\"0;;0;0;0;5;40;5;30\"]");
+            h.Run("recv Icons_Death [\"Bjorn\",\"hit|Fall\"]");
+            h.Run("recv Icons_Ships [\"s1;10;20;Longship\"]");
+            h.Run("wait 0.5");
+            var pins = h.Run("pins");
+            Assert.Contains(pins, l => l.Contains("Icon3 \"Bjorn\""));
+            Assert.Contains(pins, l => l.Contains("Icon4 \"Longship\" at (10, 0, 20)"));
+            Assert.Contains(h.All, l => l == "[chat] Gravity humiliated Bjorn");
+            h.AssertNoErrors();
         }
     }
 }

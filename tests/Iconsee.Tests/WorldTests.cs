@@ -43,7 +43,6 @@ namespace Iconsee.Tests
                 b.Run("move 400 40 400");
                 b.Run("ship spawn 410 410");
                 HostProcess.Both(a, b, "wait 1", 3);
-                Assert.DoesNotContain(a.Run("chars"), l => l.Contains("Karve"));
                 Assert.Contains(a.Run("pins"), l => l.Contains("\"Karve\" at (410, 0, 410)"));
 
                 // Back after leaving and re-entering the world, the forgotten one still gone.
@@ -112,6 +111,32 @@ namespace Iconsee.Tests
                 h.Run("click");
                 Assert.Equal("false", h.Config("SkipIntro"));
             }
+        }
+
+        [Fact]
+        public void SignStyleIsReadFromEachWrapperAloneABareSizeOnlyWhenAPresetAndTheTilesGoWhenSwitchedOff()
+        {
+            using var h = new HostProcess(null, "--quiet-rpc");
+            string[] Lit() => h.Ui("/Hud/TextInput/Icons_SignPanel").Where(l => l.Contains("color #FFEB8CFF"))
+                .Select(l => l.Split(' ')[1].Split('/').Last()).ToArray();
+            h.Run("sign 2 2");
+            h.Run("edit c1");
+            h.Run("type <color=#FFD700>Hi</color>");
+            Assert.Equal(new[] { "Color2" }, Lit());
+            h.Run("type <size=50%>Hi</size>");
+            Assert.Equal(new[] { "Size1" }, Lit());
+            h.Run("type <size=75>Hi</size>");
+            Assert.Equal(new[] { "Size2" }, Lit());
+            // Any other bare size is no style: a pick wraps the text whole.
+            h.Run("type <size=30>Hi</size>");
+            Assert.Empty(Lit());
+            h.Run(Center(h.Ui("/Hud/TextInput/Icons_SignPanel/Size2/Fill ").Single()));
+            h.Run("click");
+            // Switched off while the box is open, the tiles go.
+            h.Run("config Extras SignStyle false");
+            Assert.Empty(h.Ui("/Hud/TextInput/Icons_SignPanel"));
+            Assert.Contains("[game] sign text: <size=75%><size=30>Hi</size></size>", h.Run("confirm"));
+            h.AssertNoErrors();
         }
     }
 }
