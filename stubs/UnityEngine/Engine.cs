@@ -35,7 +35,7 @@ namespace UnityEngine
         public static bool GetMouseButton(int b) => Held.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => Down.Contains(KeyCode.Mouse0 + b);
 
-        // Host side: press, hold and release keys; Down/Up last one frame.
+        // Host side: press, hold and release keys; Down lasts one frame.
         public static void Press(KeyCode k) { Held.Add(k); Down.Add(k); }
         public static void Release(KeyCode k) => Held.Remove(k);
         public static void EndFrame() { Down.Clear(); mouseScrollDelta = Vector2.zero; }
