@@ -199,6 +199,7 @@ namespace Icons
         {
             public Color Color;
             public Sprite Sprite;
+            public Image.Type Type;
         }
 
         private static readonly Dictionary<Image, Orig> Originals = new Dictionary<Image, Orig>();
@@ -214,7 +215,7 @@ namespace Icons
         // Recolors the icon images below a root, skipping check images. With armorOnly the sprite
         // is recolored by SpriteRecolor.Armor and the original tint kept; otherwise the sprite is
         // fully recolored, or the image tinted when no recolored sprite is available. Original
-        // sprites and colors are remembered for Restore. Structure is logged once per tag.
+        // sprites, colors and draw types are remembered for Restore. Structure is logged once per tag.
         internal static void RecolorImages(Transform root, string tag, Color color, bool armorOnly)
         {
             if (root == null) return;
@@ -230,7 +231,7 @@ namespace Icons
                 // original.
                 if (!Originals.TryGetValue(img, out orig))
                 {
-                    orig = new Orig { Color = img.color, Sprite = img.sprite };
+                    orig = new Orig { Color = img.color, Sprite = img.sprite, Type = img.type };
                     Originals[img] = orig;
                 }
                 // Images with no sprite are recorded but never tinted.
@@ -263,6 +264,7 @@ namespace Icons
                 if (images[k] == null || !Originals.TryGetValue(images[k], out orig)) continue;
                 images[k].sprite = orig.Sprite;
                 images[k].color = orig.Color;
+                images[k].type = orig.Type;
             }
         }
 

@@ -158,6 +158,49 @@ namespace Iconsee.Tests
             Assert.Equal(new[] { "k1" }, CombatStore.All.Select(r => r.Key));
             Assert.Contains(Warnings, w => w.StartsWith("Warning Failed to read the combat history") && w.EndsWith("2"));
             CombatStore.Close();
+
+            // A file that cannot be read is not saved over.
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None)) CombatStore.Open(7);
+            Assert.True(CombatStore.Add(Fight("k4", "Eikthyr", 0, 10, 100, (1, "A", 10))));
+            CombatStore.Close();
+            Assert.Contains("|k1|", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void OnlyTheBossOwnerRewritesTheFightAndOnlyItsOwnLastWrite()
+        {
+            ZNet.SetUID(1);
+            ZDOMan.instance = new ZDOMan();
+            ZNetScene.instance = new ZNetScene();
+            ZNet.instance = new GameObject("ZNet").AddComponent<ZNet>();
+            CombatStore.Open(7);
+            CombatFights.Reset();
+            Character boss = Make<Humanoid>("Eikthyr");
+            ZNetView nview = boss.GetComponent<ZNetView>();
+            ZDO zdo = nview.GetZDO();
+            Time.time = 2000f;
+            CombatFights.OnBossHit(boss, nview, new float[0], new List<CombatPart> { new CombatPart { Id = 1, Name = "A", Amount = 100f } });
+            // The boss moves to another peer, which records a hit of its own.
+            zdo.SetOwner(2);
+            Assert.True(FightCodec.TryParse(zdo.GetString("Iconsee_cfight"), out FightRecord theirs));
+            theirs.Players.Add(new FightPlayer { Id = 2, Name = "B", Damage = 50 });
+            theirs.Revision++;
+            zdo.Set("Iconsee_cfight", FightCodec.Serialize(theirs));
+            string written = zdo.GetString("Iconsee_cfight");
+            Time.time = 2010f;
+            CombatFights.Tick(2010f);
+            Assert.Equal(written, zdo.GetString("Iconsee_cfight"));
+            // Back here, the peer's record is carried on, not this peer's older one.
+            zdo.SetOwner(1);
+            Time.time = 2020f;
+            CombatFights.Tick(2020f);
+            Assert.Equal(written, zdo.GetString("Iconsee_cfight"));
+            Time.time = 2030f;
+            CombatFights.OnBossHit(boss, nview, new float[0], new List<CombatPart> { new CombatPart { Id = 1, Name = "A", Amount = 10f } });
+            Assert.True(FightCodec.TryParse(zdo.GetString("Iconsee_cfight"), out FightRecord now));
+            Assert.Equal(new[] { 110.0, 50.0 }, now.Players.Select(pl => pl.Damage));
+            CombatStore.Close();
+            ZNet.instance = null;
         }
     
         private static T Make<T>(string prefab) where T : Character

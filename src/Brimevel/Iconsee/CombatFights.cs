@@ -95,8 +95,8 @@ internal static class CombatFights
 
     /// <summary>
     /// Runs at most once per second. It opens records for alerted, living main bosses this peer
-    /// owns. It then rewrites each cached record every 5 s and forgets bosses whose objects were
-    /// destroyed.
+    /// owns. It then rewrites each cached record every 5 s while this peer owns the boss and the
+    /// ZDO still holds its last write, and forgets bosses whose objects were destroyed.
     /// </summary>
     internal static void Tick(float now)
     {
@@ -128,7 +128,7 @@ internal static class CombatFights
             if (Time.time < a.NextWrite) continue;
             var nview = a.Boss.GetComponent<ZNetView>();
             var zdo = nview != null ? nview.GetZDO() : null;
-            if (zdo == null) continue;
+            if (zdo == null || !nview.IsOwner() || zdo.GetString(StateKey, "") != a.Written) continue;
             a.NextWrite = Time.time + WriteInterval * 5f;
             Write(zdo, a);
             CombatSync.PublishLive(a.Rec);

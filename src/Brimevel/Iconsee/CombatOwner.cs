@@ -101,8 +101,8 @@ namespace Brimevel.Iconsee
             }
 
             // Also reached when the follow string is empty, so a creature resolved once keeps its
-            // last remembered owner.
-            if (has)            // tamer offline: fall back to memory
+            // last remembered owner; a follow name other than the remembered one is not theirs.
+            if (has && (follow.Length == 0 || follow == last.Name))   // tamer offline: fall back to memory
             {
                 name = last.Name;
                 return last.Id;

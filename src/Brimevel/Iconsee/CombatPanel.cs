@@ -991,6 +991,8 @@ namespace Brimevel.Iconsee
         private static string TimeText(double sec)
         {
             if (double.IsNaN(sec) || sec < 0.0) sec = 0.0;
+            // Rounded to tenths first, so 59.97 carries into the minutes as "1:00.0".
+            if (sec < 3600.0) sec = Math.Round(sec, 1);
             int h = (int) (sec / 3600.0);
             int m = (int) ((sec - h * 3600.0) / 60.0);
             double s = sec - h * 3600.0 - m * 60.0;

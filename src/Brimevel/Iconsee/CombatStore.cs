@@ -24,6 +24,8 @@ namespace Brimevel.Iconsee
         private static bool _dirty;
         private static float _nextSave;
         private static string _path;
+        // Set when the file could not be read; Flush then leaves it as it is.
+        private static bool _readFailed;
 
         // Version bumps on every fight-set change so board consumers can cache.
         internal static int Version { get; private set; }
@@ -48,7 +50,8 @@ namespace Brimevel.Iconsee
         internal static void Close()
         {
             if (!_open) return;
-            // Pending fights are written before the old world's data is dropped.
+            // Pending fights are written before the old world's data is dropped, unless its file
+            // could not be read.
             Flush();
             Fights.Clear();                      // only one world is kept in memory
             ByKey.Clear();
@@ -61,6 +64,7 @@ namespace Brimevel.Iconsee
         {
             Fights.Clear();
             ByKey.Clear();
+            _readFailed = false;
             if (!File.Exists(_path)) return;
             try
             {
@@ -81,6 +85,7 @@ namespace Brimevel.Iconsee
             }
             catch (Exception e)
             {
+                _readFailed = true;
                 Plugin.Log.LogWarning(Loc.T("log.combatLoadFailed") + e.Message);
             }
         }
@@ -123,7 +128,7 @@ namespace Brimevel.Iconsee
 
         internal static void Flush()
         {
-            if (!_open || !_dirty) return;
+            if (!_open || !_dirty || _readFailed) return;
             // Cleared up front; the catch sets it again if the write fails.
             _dirty = false;
             _nextSave = 0f;

@@ -526,7 +526,7 @@ namespace Brimevel.Iconsee
             return list;
         }
 
-        private struct Orig { public Color Color; public Sprite Sprite; }
+        private struct Orig { public Color Color; public Sprite Sprite; public Image.Type Type; }
         private static readonly Dictionary<Image, Orig> Originals = new Dictionary<Image, Orig>();
 
         private static bool IsCheckImage(Image img)
@@ -544,12 +544,12 @@ namespace Brimevel.Iconsee
                 if (img == null || IsCheckImage(img)) continue;
 
                 Orig o;
-                // The first colour and sprite seen for an image are stored once and never
-                // overwritten. Later recolours always start from the true original, and Restore
-                // can undo them.
+                // The first colour, sprite and draw type seen for an image are stored once and
+                // never overwritten. Later recolours always start from the true original, and
+                // Restore can undo them.
                 if (!Originals.TryGetValue(img, out o))
                 {
-                    o = new Orig { Color = img.color, Sprite = img.sprite };
+                    o = new Orig { Color = img.color, Sprite = img.sprite, Type = img.type };
                     Originals[img] = o;
                 }
 
@@ -587,6 +587,7 @@ namespace Brimevel.Iconsee
                 {
                     images[i].sprite = o.Sprite;
                     images[i].color = o.Color;
+                    images[i].type = o.Type;
                 }
             }
         }

@@ -52,6 +52,8 @@ namespace Brimevel.Iconsee
         private static readonly List<Ship> Loaded = new List<Ship>();
         private static string loadedKey;
         private static bool dirty;
+        // Set when the world's file could not be read; Save then leaves it as it is.
+        private static bool readFailed;
         private static bool removing;
         private static float nextShare;
         private static float nextSave;
@@ -292,6 +294,7 @@ namespace Brimevel.Iconsee
             }
             loadedKey = key;
             dirty = false;
+            readFailed = false;
             if (key == null) return;
             try
             {
@@ -307,6 +310,7 @@ namespace Brimevel.Iconsee
             }
             catch (Exception e)
             {
+                readFailed = true;
                 Plugin.Log.LogWarning(Loc.T("log.shipsLoadFailed") + e.Message);
             }
         }
@@ -314,7 +318,7 @@ namespace Brimevel.Iconsee
         private static void Save()
         {
             dirty = false;
-            if (loadedKey == null) return;
+            if (loadedKey == null || readFailed) return;
             try
             {
                 string path = MapAccess.DataPath(loadedKey, "_ships.json");

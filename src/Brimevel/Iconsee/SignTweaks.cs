@@ -84,8 +84,8 @@ namespace Brimevel.Iconsee
         /// </summary>
         private static readonly Regex ColorWrapped = new Regex(@"^<color=(#[0-9A-Fa-f]{6})>([\s\S]*)</color>$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         /// <summary>
-        /// Bare sizes without % are accepted only when the number is one of SizePercents, so an
-        /// arbitrary &lt;size=30&gt; is left alone.
+        /// Sizes, bare or with %, are accepted only when the number is one of SizePercents, so an
+        /// arbitrary &lt;size=30&gt; or &lt;size=60%&gt; is left alone.
         /// </summary>
         private static readonly Regex SizeWrapped = new Regex(@"^<size=(\d+)>([\s\S]*)</size>$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex SizePercentWrapped = new Regex(@"^<size=(\d+)%>([\s\S]*)</size>$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -109,11 +109,11 @@ namespace Brimevel.Iconsee
             Match m = ColorSizeWrapped.Match(t);
             // ColorHex is stored without '#', matching the Palette.Hex form it is compared against
             // in RefreshSelection.
-            if (m.Success) { s.ColorHex = m.Groups[1].Value.TrimStart('#'); s.SizeIndex = FindSizeIndex(m.Groups[2].Value); s.Inner = m.Groups[3].Value; return s; }
+            if (m.Success && FindSizeIndex(m.Groups[2].Value) > 0) { s.ColorHex = m.Groups[1].Value.TrimStart('#'); s.SizeIndex = FindSizeIndex(m.Groups[2].Value); s.Inner = m.Groups[3].Value; return s; }
             m = ColorWrapped.Match(t);
             if (m.Success) { s.ColorHex = m.Groups[1].Value.TrimStart('#'); s.Inner = m.Groups[2].Value; return s; }
             m = SizePercentWrapped.Match(t);
-            if (m.Success) { s.SizeIndex = FindSizeIndex(m.Groups[1].Value); s.Inner = m.Groups[2].Value; return s; }
+            if (m.Success && FindSizeIndex(m.Groups[1].Value) > 0) { s.SizeIndex = FindSizeIndex(m.Groups[1].Value); s.Inner = m.Groups[2].Value; return s; }
             m = SizeWrapped.Match(t);
             if (m.Success)
             {

@@ -34,6 +34,8 @@ namespace Brimevel.Iconsee
         private static bool hudVisible = true;
 
         private static string loadedKey;
+        // Set when the world's file could not be read; Save then leaves it as it is.
+        private static bool readFailed;
 
         private static int nextPrune;
         private static string lastMapColorHex;
@@ -157,6 +159,7 @@ namespace Brimevel.Iconsee
             if (key == loadedKey) return;
 
             loadedKey = key;
+            readFailed = false;
             Tracked.Clear();
             Painted.Clear();
             try
@@ -176,6 +179,7 @@ namespace Brimevel.Iconsee
             }
             catch (Exception e)
             {
+                readFailed = true;
                 Plugin.Log.LogWarning(Loc.T("log.loadFailed") + e.Message);
             }
         }
@@ -189,8 +193,9 @@ namespace Brimevel.Iconsee
 
         private static void Save()
         {
-            // Without a loaded world, changes stay in memory only.
-            if (loadedKey == null) return;
+            // Without a loaded world, or when its file could not be read, changes stay in memory
+            // only.
+            if (loadedKey == null || readFailed) return;
             try
             {
                 var path = MapAccess.DataPath(loadedKey, ".json");
