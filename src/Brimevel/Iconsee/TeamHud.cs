@@ -157,9 +157,9 @@ namespace Brimevel.Iconsee
                 version < ProtocolVersion)
                 return;
 
-            float hp, max, posX, posZ;
+            float hp, max, gear, eaten;
             if (!TryF(f[1], out hp) || !TryF(f[2], out max) ||
-                !TryF(f[4], out posX) || !TryF(f[6], out posZ))
+                !TryF(f[4], out gear) || !TryF(f[6], out eaten))
                 return;
 
             float activity;
@@ -179,18 +179,17 @@ namespace Brimevel.Iconsee
                 TryF(f[13], out stamMax);
             }
 
-            // Field 4 carries the gear state and field 6 the eaten count, matching the order
-            // SendStatus writes them, even though they are parsed into posX and posZ. A
-            // non-numeric value in either drops the whole message.
+            // Field 4 carries the gear state and field 6 the eaten count, in the order SendStatus
+            // writes them. A non-numeric value in either drops the whole message.
             Statuses[sender] = new Status
             {
                 Name = playerName,
                 Hp = hp,
                 Max = max,
                 Combat = f[3] == "1",
-                Gear = (int)posX,
+                Gear = (int)gear,
                 Rested = f[5] == "1",
-                Eaten = (int)posZ,
+                Eaten = (int)eaten,
                 FoodOk = f[7] == "1",
                 Overload = f[8] == "1",
                 Activity = (int)activity,
@@ -300,12 +299,12 @@ namespace Brimevel.Iconsee
         {
             switch (activity)
             {
-                case 1: return IconSet.Get("afk") ?? IconSet.Fit(IconDraw.Zzz());
-                case 2: return IconSet.Get("cooking") ?? IconSet.Fit(IconDraw.ChefHat());
-                case 3: return IconSet.Get("building") ?? IconSet.Fit(IconDraw.Hammer());
-                case 4: return IconSet.Get("mining") ?? IconSet.Fit(IconDraw.Pickaxe());
-                case 5: return IconSet.Get("fishing") ?? IconSet.Fit(IconDraw.Fish());
-                case 6: return IconSet.Get("chopping") ?? IconSet.Fit(IconDraw.AxeIcon());
+                case TeamActivity.Afk: return IconSet.Get("afk") ?? IconSet.Fit(IconDraw.Zzz());
+                case TeamActivity.Cooking: return IconSet.Get("cooking") ?? IconSet.Fit(IconDraw.ChefHat());
+                case TeamActivity.Building: return IconSet.Get("building") ?? IconSet.Fit(IconDraw.Hammer());
+                case TeamActivity.Mining: return IconSet.Get("mining") ?? IconSet.Fit(IconDraw.Pickaxe());
+                case TeamActivity.Fishing: return IconSet.Get("fishing") ?? IconSet.Fit(IconDraw.Fish());
+                case TeamActivity.Chopping: return IconSet.Get("chopping") ?? IconSet.Fit(IconDraw.AxeIcon());
                 default: return null;
             }
         }
@@ -786,8 +785,8 @@ namespace Brimevel.Iconsee
             }
             // 10 px of left padding plus 14 px of spacing before the badge block. The panel is
             // never narrower than 220 px.
-            float nameW = 10f + maxName + 14f;
-            float width = compact ? CompactWidth : Mathf.Max(220f, nameW + BadgeBlockWidth + 10f);
+            float badgesX = 10f + maxName + 14f;
+            float width = compact ? CompactWidth : Mathf.Max(220f, badgesX + BadgeBlockWidth + 10f);
             float rowHeight = compact ? CompactHeight : RowHeight;
             // Height is n rows plus n-1 gaps. For example, 3 full rows give 3·56 - 4 = 164.
             panelRt.sizeDelta = new Vector2(width, shown * (rowHeight + RowGap) - RowGap);
@@ -824,7 +823,7 @@ namespace Brimevel.Iconsee
                 if (compact)
                     LayoutCompact(row, name, width, rowHeight);
                 else
-                    LayoutNormal(row, st, width, rowHeight, maxName, nameW);
+                    LayoutNormal(row, st, width, rowHeight, maxName, badgesX);
 
                 int curHp = Mathf.CeilToInt(st.Hp);
                 int curMax = Mathf.CeilToInt(st.Max);
