@@ -4,8 +4,6 @@ using System.Globalization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using NF = UnityEngine.UI.CanvasScaler.ScaleMode;
-using AnchorTL = UnityEngine.TextAnchor;
 
 namespace Brimevel.Iconsee
 {
@@ -105,7 +103,7 @@ namespace Brimevel.Iconsee
         private static string _langShown;
 
         private static readonly RowUi[] Ui = new RowUi[MaxRows];
-        private static int _n;
+        private static int _rowCount;
         private static bool _hasHeader;
         private static readonly List<RowData> Rows = new List<RowData>();
         private static readonly RowData Header = new RowData();
@@ -195,7 +193,7 @@ namespace Brimevel.Iconsee
 
         private static void HandleMouse()
         {
-            Vector2 m = UnityEngine.Input.mousePosition;
+            Vector2 m = Input.mousePosition;
             Btn over = null;
             // The first matching button in creation order wins when buttons overlap.
             for (int i = 0; i < Btns.Count; i++)
@@ -213,7 +211,7 @@ namespace Brimevel.Iconsee
                 SetHover(over);
             UpdateDpsTip(m);
 
-            if (over != null && UnityEngine.Input.GetMouseButtonDown(0))
+            if (over != null && Input.GetMouseButtonDown(0))
             {
                 over.On();
                 // Marking dirty makes Tick refresh in the same frame, since the refresh check runs
@@ -221,7 +219,7 @@ namespace Brimevel.Iconsee
                 _dirty = true;
             }
 
-            float scroll = UnityEngine.Input.mouseScrollDelta.y;
+            float scroll = Input.mouseScrollDelta.y;
             if (scroll != 0f && RectTransformUtility.RectangleContainsScreenPoint(_panel, m, null))
             {
                 // Wheel up moves toward the top of the list, i.e. a smaller first row index.
@@ -282,7 +280,7 @@ namespace Brimevel.Iconsee
                 // Pivot at bottom-right with the canvas at constant pixel size 1 puts the tip up
                 // and to the left of the cursor in screen pixels.
                 _tipRt.pivot = new Vector2(1f, 0f);
-                _tipText = UiUtil.MakeText(_tipRt, "Text", "", 11, AnchorTL.MiddleLeft, Color.white);
+                _tipText = UiUtil.MakeText(_tipRt, "Text", "", 11, TextAnchor.MiddleLeft, Color.white);
                 _tipText.raycastTarget = false;
                 RectTransform tr = _tipText.rectTransform;
                 tr.anchorMin = Vector2.zero;
@@ -335,7 +333,7 @@ namespace Brimevel.Iconsee
             CanvasScaler scaler = _canvasGo.AddComponent<CanvasScaler>();
             // Constant pixel size leaves scaling to the configured panel scale, which Refresh and
             // the tooltip apply through localScale.
-            scaler.uiScaleMode = NF.ConstantPixelSize;
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ConstantPixelSize;
             scaler.scaleFactor = 1f;
 
             // панель внизу справа
@@ -382,7 +380,7 @@ namespace Brimevel.Iconsee
             Image selBg = UiUtil.MakeImage(_panel, "SelBg", Plate);
             _selLabelGo = selBg.gameObject;
             UiUtil.TopLeft(selBg.rectTransform, 22f, 40f, 256f, 16f);
-            _selLabel = UiUtil.MakeText(selBg.transform, "SelLabel", "", 10, AnchorTL.MiddleCenter, UiUtil.ValheimYellow);
+            _selLabel = UiUtil.MakeText(selBg.transform, "SelLabel", "", 10, TextAnchor.MiddleCenter, UiUtil.ValheimYellow);
             UiUtil.AddOutline(_selLabel);
             UiUtil.Stretch(_selLabel.rectTransform, 0f);
 
@@ -402,14 +400,14 @@ namespace Brimevel.Iconsee
                 for (int c = 0; c < MaxCols; c++)
                 {
                     ui.C[c] = UiUtil.MakeText(
-                        ui.Go.transform, "C" + c, "", 11, AnchorTL.MiddleLeft, UiUtil.ValheimYellow);
+                        ui.Go.transform, "C" + c, "", 11, TextAnchor.MiddleLeft, UiUtil.ValheimYellow);
                     UiUtil.AddOutline(ui.C[c]);
                 }
 
                 Ui[r] = ui;
             }
 
-            _note = UiUtil.MakeText(_panel, "Note", Loc.T("combat.note"), 9, AnchorTL.MiddleLeft, Dim);
+            _note = UiUtil.MakeText(_panel, "Note", Loc.T("combat.note"), 9, TextAnchor.MiddleLeft, Dim);
             UiUtil.AddOutline(_note);
             _resetBtn = MakeBtn(
                 _panel, Loc.T("combat.reset"), 0f, 0f, 56f, 14f, 10, () => CombatCollector.Meter.Reset(),
@@ -448,7 +446,7 @@ namespace Brimevel.Iconsee
         {
             Image img = UiUtil.MakeImage(parent, "Btn", Plate);
             UiUtil.TopLeft(img.rectTransform, x, y, w, h);
-            text = UiUtil.MakeText(img.transform, "Label", label, size, AnchorTL.MiddleCenter, UiUtil.ValheimYellow);
+            text = UiUtil.MakeText(img.transform, "Label", label, size, TextAnchor.MiddleCenter, UiUtil.ValheimYellow);
             UiUtil.AddOutline(text);
             UiUtil.Stretch(text.rectTransform, 0f);
             Btn b = new Btn {Img = img, On = on, Base = Plate};
@@ -497,30 +495,30 @@ namespace Brimevel.Iconsee
             switch (m)
             {
                 case Mode.Dps:
-                    return new[] {new ColDef(6f, 150f, AnchorTL.MiddleLeft), new ColDef(160f, 134f, AnchorTL.MiddleRight)};
+                    return new[] {new ColDef(6f, 150f, TextAnchor.MiddleLeft), new ColDef(160f, 134f, TextAnchor.MiddleRight)};
                 case Mode.BossPlayers:
                 case Mode.BossTypes:
                     return new[]
                     {
-                        new ColDef(4f, 140f, AnchorTL.MiddleLeft),
-                        new ColDef(146f, 90f, AnchorTL.MiddleRight),
-                        new ColDef(238f, 58f, AnchorTL.MiddleRight)
+                        new ColDef(4f, 140f, TextAnchor.MiddleLeft),
+                        new ColDef(146f, 90f, TextAnchor.MiddleRight),
+                        new ColDef(238f, 58f, TextAnchor.MiddleRight)
                     };
                 case Mode.Leaderboard:
                     return new[]
                     {
-                        new ColDef(2f, 22f, AnchorTL.MiddleCenter),
-                        new ColDef(28f, 160f, AnchorTL.MiddleLeft),
-                        new ColDef(190f, 52f, AnchorTL.MiddleRight),
-                        new ColDef(244f, 52f, AnchorTL.MiddleRight)
+                        new ColDef(2f, 22f, TextAnchor.MiddleCenter),
+                        new ColDef(28f, 160f, TextAnchor.MiddleLeft),
+                        new ColDef(190f, 52f, TextAnchor.MiddleRight),
+                        new ColDef(244f, 52f, TextAnchor.MiddleRight)
                     };
                 default:
                     return new[]
                     {
-                        new ColDef(4f, 100f, AnchorTL.MiddleLeft),
-                        new ColDef(104f, 56f, AnchorTL.MiddleRight),
-                        new ColDef(162f, 68f, AnchorTL.MiddleRight),
-                        new ColDef(232f, 64f, AnchorTL.MiddleRight)
+                        new ColDef(4f, 100f, TextAnchor.MiddleLeft),
+                        new ColDef(104f, 56f, TextAnchor.MiddleRight),
+                        new ColDef(162f, 68f, TextAnchor.MiddleRight),
+                        new ColDef(232f, 64f, TextAnchor.MiddleRight)
                     };
             }
         }
@@ -589,7 +587,7 @@ namespace Brimevel.Iconsee
                 _scroll = 0;
             }
 
-            _n = 0;
+            _rowCount = 0;
             _hasHeader = false;
             string status = null;
             switch (mode)
@@ -652,7 +650,7 @@ namespace Brimevel.Iconsee
             int fit = _hasHeader ? MaxRows - 1 : MaxRows;
             // The wheel and the ^/v buttons change _scroll without limits; the clamp here is what
             // keeps it in range.
-            int maxScroll = Math.Max(0, _n - fit);
+            int maxScroll = Math.Max(0, _rowCount - fit);
             if (_scroll > maxScroll) _scroll = maxScroll;
             if (_scroll < 0) _scroll = 0;
 
@@ -668,7 +666,7 @@ namespace Brimevel.Iconsee
                     // The header, if any, stays pinned in slot 0 and data rows scroll beneath it;
                     // e.g. with a header and _scroll 3, slot 1 shows Rows[3].
                     int idx = _scroll + r - (_hasHeader ? 1 : 0);
-                    if (idx >= 0 && idx < _n)
+                    if (idx >= 0 && idx < _rowCount)
                         data = Rows[idx];
                 }
 
@@ -711,7 +709,7 @@ namespace Brimevel.Iconsee
                 ui.FillRt.anchorMax = new Vector2(Mathf.Clamp01(d.Ratio), 1f);
 
             // Safe to read .Value because Refresh applies columns before any row is put.
-            ColDef[] cols0 = Cols(_layoutMode.Value);
+            ColDef[] layout = Cols(_layoutMode.Value);
             for (int c = 0; c < cols && c < MaxCols; c++)
             {
                 Text t = ui.C[c];
@@ -729,7 +727,7 @@ namespace Brimevel.Iconsee
             RectTransform c0 = ui.C[0].rectTransform;
             // 292 spans from the first column to near the right edge; non-span rows restore the
             // column's own width, since the same RowUi is reused across modes and rows.
-            float w0 = d.Span ? 292f : cols0[0].W;
+            float w0 = d.Span ? 292f : layout[0].W;
             if (Mathf.Abs(c0.sizeDelta.x - w0) > 0.5f)
                 c0.sizeDelta = new Vector2(w0, c0.sizeDelta.y);
             // Cells past the first are cleared so text left from an earlier row does not show
@@ -747,11 +745,11 @@ namespace Brimevel.Iconsee
         private static RowData Row(string c0, string c1 = null, string c2 = null, string c3 = null,
             float ratio = -1f, bool dim = false, bool span = false)
         {
-            // RowData objects are pooled and never removed; _n counts the ones in use this
-            // refresh, and entries beyond _n hold stale data that is never read.
-            if (_n >= Rows.Count)
+            // RowData objects are pooled and never removed; _rowCount counts the ones in use this
+            // refresh, and entries beyond it hold stale data that is never read.
+            if (_rowCount >= Rows.Count)
                 Rows.Add(new RowData());
-            RowData d = Rows[_n++];
+            RowData d = Rows[_rowCount++];
             d.C[0] = c0;
             d.C[1] = c1;
             d.C[2] = c2;
@@ -763,7 +761,8 @@ namespace Brimevel.Iconsee
         }
 
         /// <summary>
-        /// The header is a separate object outside Rows, so it never counts toward _n or scrolling.
+        /// The header is a separate object outside Rows, so it never counts toward _rowCount or
+        /// scrolling.
         /// </summary>
         private static void SetHeader(string c0, string c1 = null, string c2 = null, string c3 = null)
         {
@@ -867,7 +866,7 @@ namespace Brimevel.Iconsee
                 }
             }
 
-            if (_n == 0)
+            if (_rowCount == 0)
                 Row(Loc.T("combat.none"), dim: true);
             return FightLabel(f);
         }
@@ -914,7 +913,7 @@ namespace Brimevel.Iconsee
                     ratio: max > 0 ? (float) e.Points / max : 0f);
             }
 
-            if (_n == 0)
+            if (_rowCount == 0)
                 Row("", Loc.T("combat.none"), dim: true);
             return _bossFilter != null ? BossNameByPrefab(_bossFilter) : Loc.T("combat.allBosses");
         }
@@ -934,7 +933,7 @@ namespace Brimevel.Iconsee
                     string.Format(Loc.T("combat.players"), CombatRules.CountParticipants(f)));
             }
 
-            if (_n == 0)
+            if (_rowCount == 0)
                 Row(Loc.T("combat.none"), dim: true);
         }
 
