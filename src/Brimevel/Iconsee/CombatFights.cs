@@ -36,7 +36,7 @@ internal static class CombatFights
         return z != null ? z.GetTimeSeconds() : -1;
     }
 
-    private static string PrefabName(UnityEngine.GameObject go)
+    private static string PrefabName(GameObject go)
     {
         var n = go.name;
         var i = n.IndexOf("(Clone)", StringComparison.Ordinal);

@@ -91,19 +91,19 @@ namespace Brimevel.Iconsee
 
         public static void PoolFirePrefix(Character __instance, float __0)
         {
-            try { CombatDot.PoolAdd(__instance, 6, __0); }
+            try { CombatDot.PoolAdd(__instance, CombatTypes.Fire, __0); }
             catch (Exception e) { Plugin.ReportOnce("CombatPool", e); }
         }
 
         public static void PoolSpiritPrefix(Character __instance, float __0)
         {
-            try { CombatDot.PoolAdd(__instance, 10, __0); }
+            try { CombatDot.PoolAdd(__instance, CombatTypes.Spirit, __0); }
             catch (Exception e) { Plugin.ReportOnce("CombatPool", e); }
         }
 
         public static void PoolPoisonPrefix(Character __instance, float __0)
         {
-            try { CombatDot.PoolAdd(__instance, 9, __0); }
+            try { CombatDot.PoolAdd(__instance, CombatTypes.Poison, __0); }
             catch (Exception e) { Plugin.ReportOnce("CombatPool", e); }
         }
 

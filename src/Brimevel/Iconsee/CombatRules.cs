@@ -118,7 +118,7 @@ namespace Brimevel.Iconsee
             foreach (FightRecord r in fights)
             {
                 if (r == null || !r.Finished) continue;
-                if (bossPrefab != null && !string.Equals(r.BossPrefab, bossPrefab, System.StringComparison.Ordinal)) continue;
+                if (bossPrefab != null && !string.Equals(r.BossPrefab, bossPrefab, StringComparison.Ordinal)) continue;
                 List<RankedPlayer> ranked = RankFight(r);
                 for (int i = 0; i < ranked.Count; i++)
                 {

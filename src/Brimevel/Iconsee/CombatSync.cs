@@ -20,7 +20,7 @@ namespace Brimevel.Iconsee
         /// Invariant culture keeps numbers identical across peers' locales. For example, the
         /// decimal separator is always '.'.
         /// </summary>
-        private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         /// <summary>
         /// These names must match on every peer, or messages are never delivered.
