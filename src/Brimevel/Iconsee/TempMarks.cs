@@ -112,12 +112,12 @@ namespace Brimevel.Iconsee
         {
             id = default(ZDOID);
             if (string.IsNullOrEmpty(s)) return false;
-            var sep = s.Split(':');
+            var parts = s.Split(':');
             long user;
             uint counter;
             // Exactly two parts. A counter that overflows uint fails TryParse and is treated as no
             // target.
-            if (sep.Length != 2 || !long.TryParse(sep[0], out user) || !uint.TryParse(sep[1], out counter)) return false;
+            if (parts.Length != 2 || !long.TryParse(parts[0], out user) || !uint.TryParse(parts[1], out counter)) return false;
             id = new ZDOID(user, counter);
             return true;
         }
@@ -232,12 +232,12 @@ namespace Brimevel.Iconsee
                 if (solid)
                 {
                     mark.World = solidHit.point;
-                    var monster = solidHit.collider.GetComponentInParent<Character>();
-                    if (monster != null)
+                    var character = solidHit.collider.GetComponentInParent<Character>();
+                    if (character != null)
                     {
-                        mark.Kind = monster.IsPlayer() ? Kind.Player : Kind.Monster;
-                        view = monster.GetComponent<ZNetView>();
-                        tracked = monster.transform;
+                        mark.Kind = character.IsPlayer() ? Kind.Player : Kind.Monster;
+                        view = character.GetComponent<ZNetView>();
+                        tracked = character.transform;
                     }
                     else
                     {
@@ -354,7 +354,7 @@ namespace Brimevel.Iconsee
         /// <summary>
         /// Alpha is forced to 1; callers that want transparency set it afterwards.
         /// </summary>
-        private static Color Blue()
+        private static Color MarkColor()
         {
             var c = ColorSync.ParseHex(Plugin.TempMarkColor.Value);
             c.a = 1f;
@@ -367,7 +367,7 @@ namespace Brimevel.Iconsee
             var map = Minimap.instance;
             var pins = MapAccess.Pins();
             if (map == null || pins == null) return;
-            var tint = Blue();
+            var tint = MarkColor();
             // The pin-list membership scan runs every 30th frame only, to limit the cost of
             // Contains.
             var refresh = Time.frameCount % 30 == 0;
@@ -414,7 +414,7 @@ namespace Brimevel.Iconsee
         {
             if (Marks.Count == 0) return;
             var size = Mathf.Max(8f, Plugin.TempMarkSize.Value);
-            var color = Blue();
+            var color = MarkColor();
             color.a = Mathf.Clamp01(Plugin.TempMarkOpacity.Value);
             foreach (var kv in Marks)
             {
