@@ -100,11 +100,11 @@ namespace Brimevel.Iconsee
             public string Inner;
         }
 
-        private static SignTweaks.Style Parse(string text)
+        private static Style Parse(string text)
         {
             // Inner defaults to the whole text, so unrecognised markup is kept and any new style
             // wraps around it rather than replacing it.
-            SignTweaks.Style s = new SignTweaks.Style { ColorHex = null, SizeIndex = 0, Inner = text ?? "" };
+            Style s = new Style { ColorHex = null, SizeIndex = 0, Inner = text ?? "" };
             string t = text ?? "";
             Match m = ColorSizeWrapped.Match(t);
             // ColorHex is stored without '#', matching the Palette.Hex form it is compared against
@@ -142,7 +142,7 @@ namespace Brimevel.Iconsee
             return 0;
         }
 
-        private static string Build(SignTweaks.Style style)
+        private static string Build(Style style)
         {
             string s = style.Inner ?? "";
             // Size goes inside color so the output is exactly the shape ColorSizeWrapped reads
@@ -168,11 +168,11 @@ namespace Brimevel.Iconsee
             if (hostRt == null) return;
 
             int colors = Palette.Hex.Length;
-            const float ColorButton = 28f, ColorGap = 8f, RowWidth = 24f;
+            const float ColorButton = 28f, ColorGap = 8f;
             const float PanelPadding = 12f, RowGap = 10f, SizeButtonSize = 28f, SizeButtonGap = 8f;
-            // The width fits the color row plus slack; with 8 colors that is 8*28 + 7*8 + 24 =
-            // 304.
-            float panelW = colors * ColorButton + (colors - 1) * ColorGap + RowWidth;
+            // The width fits the color row plus the padding on both sides; with 8 colors that is
+            // 8*28 + 7*8 + 24 = 304.
+            float panelW = colors * ColorButton + (colors - 1) * ColorGap + (PanelPadding * 2);
             // The height is two 28-unit rows plus the row gap and top and bottom padding:
             // 28+28+10+24 = 90.
             float panelH = ColorButton + SizeButtonSize + RowGap + (PanelPadding * 2);
@@ -209,7 +209,7 @@ namespace Brimevel.Iconsee
             const float SizeTotalWidth = 4 * SizeButtonSize + 3 * SizeButtonGap;
             // The size row is centred under the wider color row.
             float sizeLeft = (panelW - SizeTotalWidth) * 0.5f;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SizePercents.Length; i++)
             {
                 // Buttons map to 1-based SizeIndex values; 0 is reserved for no size.
                 int index = i + 1;
@@ -260,7 +260,7 @@ namespace Brimevel.Iconsee
         {
             TMP_InputField f = ResolveInputField();
             if (f == null) return;
-            SignTweaks.Style s = Parse(f.text);
+            Style s = Parse(f.text);
             for (int i = 0; i < ColorBorders.Count; i++)
             {
                 // Case-insensitive compare, because the parsed hex keeps whatever case the user
@@ -275,11 +275,11 @@ namespace Brimevel.Iconsee
             }
         }
 
-        private static void ApplyChange(System.Func<SignTweaks.Style, SignTweaks.Style> change)
+        private static void ApplyChange(System.Func<Style, Style> change)
         {
             TMP_InputField f = ResolveInputField();
             if (f == null) return;
-            SignTweaks.Style s = Parse(f.text);
+            Style s = Parse(f.text);
             s = change(s);
             string built = Build(s);
             // The whole text is rebuilt, then the caret moves to the end so it never lands inside

@@ -63,7 +63,7 @@ namespace Brimevel.Iconsee
             // Only tools with a tool tier above zero count, so ordinary weapons with the same
             // skill don't flag chopping or mining.
             if (wpn == null || wpn.m_shared == null || wpn.m_shared.m_toolTier <= 0) return;
-            float now = UnityEngine.Time.time;
+            float now = Time.time;
             if (wpn.m_shared.m_skillType == Skills.SkillType.Pickaxes) lastMine = now;
             else if (wpn.m_shared.m_skillType == Skills.SkillType.Axes) lastChop = now;
             else return;
@@ -73,24 +73,23 @@ namespace Brimevel.Iconsee
         internal static void OnBuildAction(Player player)
         {
             if (player == null || player != Player.m_localPlayer) return;
-            float now = UnityEngine.Time.time;
+            float now = Time.time;
             lastBuild = lastActive = now;
         }
 
         internal static void OnCookingAction(Humanoid user)
         {
             if (user == null || user != Player.m_localPlayer) return;
-            float now = UnityEngine.Time.time;
+            float now = Time.time;
             lastCook = lastActive = now;
         }
 
         // Drop all cached activity.
         internal static void Reset()
         {
-            const float never = Never;
-            lastChop = lastMine = lastBuild = lastCook = lastFish = never;
+            lastChop = lastMine = lastBuild = lastCook = lastFish = Never;
             // Idle is counted from the reset moment, so a reset never reports afk straight away.
-            lastActive = UnityEngine.Time.time;
+            lastActive = Time.time;
             // Cleared so the first poll after a reset counts as movement instead of comparing
             // against a stale position.
             hasLastPos = false;
@@ -100,7 +99,7 @@ namespace Brimevel.Iconsee
         // at most every 0.5 s.
         internal static int Current(Player player)
         {
-            float now = UnityEngine.Time.time;
+            float now = Time.time;
             if (now >= nextCheck)
             {
                 // Throttled to every 0.5 s; the hold windows are seconds long, so a late poll
