@@ -57,12 +57,12 @@ namespace Icons
                 if (item == null || item.m_shared == null) continue;
                 // Add — true только когда имя встречено впервые: AddKnownItem зовём по разу на тип, а не каждые полсекунды
                 if (!Learned.Add(item.m_shared.m_name)) continue;
-                if (KnownBySomething(player, item)) continue;
+                if (IsKnown(player, item)) continue;
                 player.AddKnownItem(item);
             }
         }
 
-        private static bool KnownBySomething(Player player, ItemDrop.ItemData item)
+        private static bool IsKnown(Player player, ItemDrop.ItemData item)
         {
             if (MIsKnownItem != null)
             {

@@ -102,7 +102,7 @@ namespace Icons
             }
             // If the field is not an IEnumerable<string>, the cast yields null and the poll does
             // nothing.
-            var live = FKnown.GetValue(local) as System.Collections.Generic.IEnumerable<string>;
+            var live = FKnown.GetValue(local) as IEnumerable<string>;
             if (live == null) return;
             var changed = false;
             if (!hasFile)

@@ -28,7 +28,7 @@ namespace Icons
         private const float BadgeBlockWidth = 142f;
         private const float MinNameWidth = 40f;
 
-        private static readonly System.Reflection.FieldInfo FMaxShow =
+        private static readonly FieldInfo FMaxShow =
             AccessTools.Field(typeof(EnemyHud), "m_maxShowDistance");
 
         private static readonly Dictionary<string, Status> Statuses = new Dictionary<string, Status>();
@@ -605,13 +605,13 @@ namespace Icons
                     float pw = r.Name.preferredWidth;
                     // A preferredWidth of 0.5 or less falls back to an estimate.
                     if (pw <= 0.5f) pw = EstimateWidth(t, 17);
-                    nameW = Mathf.Max(nameW, pw, 40f);
+                    nameW = Mathf.Max(nameW, pw, MinNameWidth);
                 }
 
             float badgesX = 10f + nameW + 14f;
             // For example, with nameW 60 the badges start at 84, and the width is max(220, 84 +
             // 142 + 10) = 236.
-            float width = compact ? CompactWidth : Mathf.Max(220f, badgesX + 142f + 10f);
+            float width = compact ? CompactWidth : Mathf.Max(220f, badgesX + BadgeBlockWidth + 10f);
             float height = compact ? CompactHeight : RowHeight;
             // For example, 3 normal rows give 3 × (46 + 4) − 4 = 146 px, with no gap after the
             // last row.
@@ -677,17 +677,17 @@ namespace Icons
             UiUtil.TopLeft(row.Name.rectTransform, 10f, 2f, nameW + 10f, 24f);
 
             Show(row.Sword, true);
-            UiUtil.TopLeft(row.Sword.rectTransform, badgesX, 4f, 18f, 18f);
+            UiUtil.TopLeft(row.Sword.rectTransform, badgesX, 4f, BadgeSize, BadgeSize);
             // The blink toggles every 0.5 s of unscaled time.
             bool blink = (int)(Time.unscaledTime * 2f) % 2 == 0;
             // A broken item makes the icon solid red, and low durability makes it blink.
             row.Sword.color = st.Gear == 2 ? Red : st.Gear == 1 ? (blink ? Red : White) : White;
 
             Show(row.Bang, st.Combat);
-            UiUtil.TopLeft(row.Bang.rectTransform, badgesX + 22f, 3f, StaleSeconds, CompactHeight);
+            UiUtil.TopLeft(row.Bang.rectTransform, badgesX + 22f, 3f, 12f, 20f);
 
             Show(row.Moon, st.Rested);
-            UiUtil.TopLeft(row.Moon.rectTransform, badgesX + 38f, 4f, 18f, 18f);
+            UiUtil.TopLeft(row.Moon.rectTransform, badgesX + 38f, 4f, BadgeSize, BadgeSize);
             row.Moon.color = new Color(0.7f, 0.85f, 1f, 1f);
 
             float fx = badgesX + 60f;
@@ -701,7 +701,7 @@ namespace Icons
                 if (on)
                 {
                     // Bars are placed 7 px apart: fx, fx + 7, fx + 14.
-                    UiUtil.TopLeft(row.Bars[i].rectTransform, fx + i * 7f, 4f, 4f, 18f);
+                    UiUtil.TopLeft(row.Bars[i].rectTransform, fx + i * 7f, 4f, 4f, BadgeSize);
                     row.Bars[i].color = dashC;
                 }
             }
@@ -709,12 +709,12 @@ namespace Icons
             Show(row.Dash, eaten == 0);
             if (eaten == 0)
             {
-                UiUtil.TopLeft(row.Dash.rectTransform, fx, 11f, 18f, 4f);
+                UiUtil.TopLeft(row.Dash.rectTransform, fx, 11f, BadgeSize, 4f);
                 row.Dash.color = dashC;
             }
 
             Show(row.Weight, st.Overload);
-            UiUtil.TopLeft(row.Weight.rectTransform, badgesX + 88f, 4f, 18f, 18f);
+            UiUtil.TopLeft(row.Weight.rectTransform, badgesX + 88f, 4f, BadgeSize, BadgeSize);
             row.Weight.color = new Color(1f, 0.65f, 0.2f, 1f);
 
             Sprite act = ActivityIcon(st.Activity);
@@ -722,7 +722,7 @@ namespace Icons
             if (act != null)
             {
                 if (row.Activity.sprite != act) row.Activity.sprite = act;
-                UiUtil.TopLeft(row.Activity.rectTransform, badgesX + 112f, 4f, 18f, 18f);
+                UiUtil.TopLeft(row.Activity.rectTransform, badgesX + 112f, 4f, BadgeSize, BadgeSize);
                 row.Activity.color = White;
             }
 
