@@ -124,33 +124,33 @@ namespace Icons
                 return;
             }
 
-            string weapon;
+            string source;
             string verbSuffix = "m";
             if (kind == "mob")
             {
-                weapon = Localization.instance != null ? Localization.instance.Localize(value) : value;
+                source = Localization.instance != null ? Localization.instance.Localize(value) : value;
             }
             else if (kind == "player")
             {
-                weapon = value;
+                source = value;
             }
             else
             {
                 // Unknown hit types fall back to the Undefined text.
-                if (!Loc.TryGet("death.hit." + value, out weapon))
+                if (!Loc.TryGet("death.hit." + value, out source))
                 {
-                    weapon = Loc.T("death.hit.Undefined");
+                    source = Loc.T("death.hit.Undefined");
                 }
                 // У типа попадания свой глагол (взорвали/утащили/сожгли), остальному — «убил»
-                string[] parts = weapon.Split('|');
-                weapon = parts[0];
+                string[] parts = source.Split('|');
+                source = parts[0];
                 if (parts.Length > 1) verbSuffix = parts[1];
             }
-            // For example, a localized "A|b" gives weapon A and key death.verb.b. Without '|', and
+            // For example, a localized "A|b" gives source A and key death.verb.b. Without '|', and
             // for mob or player kinds, the key is death.verb.m.
             string verb = Loc.T("death.verb." + verbSuffix);
 
-            string line = weapon + " " + verb + " " + playerName;
+            string line = source + " " + verb + " " + playerName;
             if (Chat.instance != null) Chat.instance.AddString(line);
         }
     }

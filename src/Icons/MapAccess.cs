@@ -107,12 +107,12 @@ namespace Icons
                 // else falls through to the vanilla layout.
                 if (r.width > 40f && r.height > 40f && r.width < Screen.width * 0.5f && r.height < Screen.height * 0.6f) return r;
             }
-            // Example: at 1920x1080, ph is 1 and the rect spans x 1658 to 1908, y 818 to 1068. At
+            // Example: at 1920x1080, scale is 1 and the rect spans x 1658 to 1908, y 818 to 1068. At
             // 2160 px height the inset is 24 px and the side 500 px.
-            float ph = Screen.height / 1080f;
-            float right = Screen.width - 12f * ph;
-            float bottom = Screen.height - 12f * ph;
-            return Rect.MinMaxRect(right - 250f * ph, bottom - 250f * ph, right, bottom);
+            float scale = Screen.height / 1080f;
+            float right = Screen.width - 12f * scale;
+            float top = Screen.height - 12f * scale;
+            return Rect.MinMaxRect(right - 250f * scale, top - 250f * scale, right, top);
         }
 
         // Hud.m_userHidden is private and on some builds a per instance field: with no readable
@@ -236,11 +236,11 @@ namespace Icons
                 }
                 // Images with no sprite are recorded but never tinted.
                 if (orig.Sprite == null) continue;
-                Sprite single = armorOnly ? SpriteRecolor.Armor(orig.Sprite, color) : SpriteRecolor.Full(orig.Sprite, color);
-                if (single != null)
+                Sprite recolored = armorOnly ? SpriteRecolor.Armor(orig.Sprite, color) : SpriteRecolor.Full(orig.Sprite, color);
+                if (recolored != null)
                 {
                     // Assigned only on change.
-                    if (img.sprite != single) img.sprite = single;
+                    if (img.sprite != recolored) img.sprite = recolored;
                     img.color = armorOnly ? orig.Color : Color.white;
                     // The recolored sprite is drawn as a plain image.
                     if (img.type != Image.Type.Simple) img.type = Image.Type.Simple;
